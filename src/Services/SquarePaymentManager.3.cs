@@ -1,0 +1,138 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Square.Models;
+using MelveVo.Plugin.Payments.SquarePaymentFlow.Domain;
+using Newtonsoft.Json;
+
+namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
+{
+    public partial class SquarePaymentManager
+    {
+        /// <summary>
+        /// Create URL for checkout
+        /// </summary>
+        /// <param name="squareCheckoutUrlRequest">Parameters to create URL</param>
+        /// <returns>
+        /// Task item 1: checkoutUrl - URL for checkout
+        /// Task item 2: errorMessage - an error message if create URL isn't successful
+        /// </returns>
+        public async Task<(string checkoutUrl, string errorMessage)> CreateCheckoutUrlAsync(SquareCheckoutUrlRequest squareCheckoutUrlRequest)
+        {
+            if (_pluginLogMessagesEnabled)
+            {
+                await LogMessageAsync($"=========================== {nameof(CreateCheckoutUrlAsync)} ===========================");
+            }
+
+            string responseErrors = "";
+
+            var squarePaymentFlowSettings = squareCheckoutUrlRequest.SquarePaymentFlowSettings;
+
+            if (squareCheckoutUrlRequest.InitialOrder is not null)
+            {
+                //Альтернативный стор - взять sqSettings
+                squarePaymentFlowSettings = await _settingService.LoadSettingAsync<SquarePaymentFlowSettings>(squareCheckoutUrlRequest.InitialOrder.StoreId);
+            }
+
+            var currentCustomer = await _workContext.GetCurrentCustomerAsync();
+
+            try
+            {
+                Square.Models.Address effShippingAddress=null;
+                string effBuyerEmail=null;
+
+                if (squarePaymentFlowSettings.ValidateAddress) {
+					
+					if (squareCheckoutUrlRequest.InitialOrder is not null) {
+						var shipping = await GetAddressByIdAsync(squareCheckoutUrlRequest.InitialOrder.ShippingAddressId);
+						effShippingAddress = await CreateSquareAddressFromNopAddressAsync(shipping);
+					} else {
+                    effShippingAddress=await CreateSquareAddressFromNopAddressAsync(await GetAddressByIdAsync(currentCustomer.ShippingAddressId));
+					}
+				}
+					
+				if (squareCheckoutUrlRequest.InitialOrder is not null) {
+					var billing = await GetAddressByIdAsync(squareCheckoutUrlRequest.InitialOrder.BillingAddressId);
+					effBuyerEmail=billing?.Email;
+				} else {
+					var billing = await GetAddressByIdAsync(currentCustomer.BillingAddressId);
+					effBuyerEmail=billing?.Email;
+				}
+				
+                CreatePaymentLinkRequest createPaymentLinkRequest;
+                if (squareCheckoutUrlRequest.InitialOrder is not null)
+                {
+                    createPaymentLinkRequest = await CreateCreatePaymentLinkRequestForOrderAsync(squareCheckoutUrlRequest.InitialOrder, effBuyerEmail, effShippingAddress, squarePaymentFlowSettings);
+                }
+                else
+                {
+                    createPaymentLinkRequest = await CreateCreatePaymentLinkRequestByCartAsync(squareCheckoutUrlRequest.Cart, squareCheckoutUrlRequest.StoreId, effBuyerEmail, effShippingAddress, squarePaymentFlowSettings);
+                }
+
+                var squareClient = CreateSquareClient(squarePaymentFlowSettings);
+                var checkoutApi = squareClient.CheckoutApi;
+
+                CreatePaymentLinkResponse createPaymentLinkResponse = await checkoutApi.CreatePaymentLinkAsync(createPaymentLinkRequest);
+
+                if (createPaymentLinkResponse.Errors is not null && createPaymentLinkResponse.Errors.Any())
+                {
+                    responseErrors = string.Join(" ", createPaymentLinkResponse.Errors);
+                    await _logger.ErrorAsync($"{PLUGIN_NAME} Invalid response from checkout URL creation: {responseErrors}.");
+                    return ("", responseErrors);
+                }
+
+                if (createPaymentLinkResponse.PaymentLink is null || string.IsNullOrWhiteSpace(createPaymentLinkResponse.PaymentLink.Url))
+                {
+                    responseErrors = "Square created an empty response or checkout URL.";
+                    await _logger.ErrorAsync($"{PLUGIN_NAME} Invalid response from checkout URL creation: {responseErrors}.");
+                    return ("", responseErrors);
+                }
+
+                if (_pluginLogMessagesEnabled)
+                {
+                    await LogMessageAsync($"Square responce: {JsonConvert.SerializeObject(createPaymentLinkResponse.PaymentLink)}");
+                }
+
+                var checkoutUrl = createPaymentLinkResponse.PaymentLink.Url;
+
+                if (_pluginLogMessagesEnabled)
+                {
+                    await LogMessageAsync($"CheckoutUrl: {checkoutUrl}");
+                }
+
+                var merchantsResponse = await squareClient.MerchantsApi.ListMerchantsAsync();
+                
+                if (_pluginLogMessagesEnabled)
+                {
+                    await LogMessageAsync($"merchantsResponse: {JsonConvert.SerializeObject(merchantsResponse?.Merchant)}");
+                }
+
+                if (merchantsResponse?.Merchant?.Count() == 1)
+                {
+                    var merchant = merchantsResponse.Merchant.FirstOrDefault();
+
+                    if (squarePaymentFlowSettings.UseSandbox)
+                    {
+                        checkoutUrl = $"https://connect.squareupsandbox.com/v2/merchants/{merchant.Id}/checkouts/{createPaymentLinkResponse.PaymentLink.Id}";
+                    }
+                    else
+                    {
+                        checkoutUrl = $"https://connect.squareup.com/v2/merchants/{merchant.Id}/checkouts/{createPaymentLinkResponse.PaymentLink.OrderId}";
+                    }
+                }
+
+                if (_pluginLogMessagesEnabled)
+                {
+                    await LogMessageAsync($"Right CheckoutUrl: {checkoutUrl}");
+                }
+
+                return (checkoutUrl, responseErrors);
+            }
+            catch (Exception ex)
+            {
+                string errMassage = await HandleExceptionAsync(ex);
+                return ("", errMassage);
+            }
+        }
+    }
+}
