@@ -33,7 +33,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow
         private readonly SquarePaymentFlowSettings _squareConnectPaymentFlowSettings;
 
         private readonly bool _isDebug;
-        private FNSLogger _logger;
+        private ZENDATRALogger _logger;
         #endregion Fields
 
         #region Ctor
@@ -57,7 +57,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow
             _squareConnectPaymentFlowSettings = squarePaymentFlowSettings;
 
             _isDebug = _squareConnectPaymentFlowSettings.showDebugInfo;
-            _logger = new FNSLogger(_isDebug);
+            _logger = new ZENDATRALogger(_isDebug);
         }
 
         private async Task LogMessageAsync(string message)
@@ -297,7 +297,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow
         /// </summary>
         public override string GetConfigurationPageUrl()
         {
-            return _webHelper.GetStoreLocation() + $"Admin/SquarePaymentFlow/Configure";
+            return _webHelper.GetStoreLocation() + $"Admin/SquarePaymentFlowSettings/Configure";
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.SquarePaymentFlow.Domain;
 using MelveVo.Plugin.Payments.SquarePaymentFlow.Extentions;
-using MelveVo.Plugin.Payments.SquarePaymentFlow.Extentions.Exctetion;
 using MelveVo.Plugin.Payments.SquarePaymentFlow.Models;
 using MelveVo.Plugin.Payments.SquarePaymentFlow.Services;
 using Microsoft.AspNetCore.Http;
@@ -50,7 +49,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
         private readonly SquarePaymentManager _squarePaymentManager;
         private readonly SquarePaymentFlowSettings _squarePaymentFlowSettings;
         private readonly bool showDebugInfo;
-        private readonly FNSLogger _fnsLogger;
+        private readonly ZENDATRALogger _fnsLogger;
 
         public SquarePaymentFlowPaymentController(IHttpContextAccessor httpContextAccessor,
             ISettingService settingService,
@@ -88,7 +87,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
             _squarePaymentManager = squarePaymentManager;
             _squarePaymentFlowSettings = squarePaymentFlowSettings;
             showDebugInfo = _squarePaymentFlowSettings.showDebugInfo;
-            _fnsLogger = new FNSLogger(showDebugInfo);
+            _fnsLogger = new ZENDATRALogger(showDebugInfo);
         }
 
         private async Task LogPayMessage(string message)
@@ -270,7 +269,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
                 }
                 
                 order = null;
-                if(_squarePaymentFlowSettings.CreateOrderMode == CreateOrderMode.OnEveryEventMode)
+                if(_squarePaymentFlowSettings.CreateOrderMode == CreateOrderMode.BeforePayment)
                 {
                     order = await _orderService.GetOrderByGuidAsync(orderGuid);
                 }

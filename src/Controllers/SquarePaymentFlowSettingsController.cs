@@ -135,7 +135,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
             // Go through the plugin bin files 
             sb.AppendLine($"{ZENDATRADefault.LoadedFileKey}{appDllPath} v{loadedPluginVer}");
 
-            foreach (var parentDir in folder.EnumerateFiles(folder.MapPath(Nop.Services.Plugins.NopPluginDefaults.Path), SquarePaymentDefaults.DLLFileName, true))
+            foreach (var parentDir in folder.GetDirectories(folder.MapPath(Nop.Services.Plugins.NopPluginDefaults.Path)))
             {
                 if (!parentDir.Equals(shadowPath, StringComparison.InvariantCultureIgnoreCase) && !parentDir.Equals(appFolder, StringComparison.InvariantCultureIgnoreCase))
                 {

@@ -1,24 +1,18 @@
 using MelveVo.Plugin.Payments.SquarePaymentFlow.Domain;
 using Nop.Core;
-using Nop.Core.Domain.Cms;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
-using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
-using Nop.Core.Http.Extensions;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
 using Nop.Services.Logging;
 using Nop.Services.Orders;
-using Nop.Web.Framework.Infrastructure;
 using Newtonsoft.Json;
 using Square;
-using Square.Authentication;
 using Square.Exceptions;
-using Square.Utilities;
 using System;
 using System.Linq;
 using System.Net.Http;
@@ -76,13 +70,5 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
             }
 
             return error;
-        }
-
-        public class PaymentResponse<T>
-        {
-            public T ResponseValue { get; set; }
-
-            public string Error { get; set; }
-        }
-    }
+        }    }
 }

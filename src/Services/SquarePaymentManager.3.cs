@@ -19,7 +19,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
         /// </returns>
         public async Task<(string checkoutUrl, string errorMessage)> CreateCheckoutUrlAsync(SquareCheckoutUrlRequest squareCheckoutUrlRequest)
         {
-            if (_pluginLogMessagesEnabled)
+            if (_showDebugInfo)
             {
                 await LogMessageAsync($"=========================== {nameof(CreateCheckoutUrlAsync)} ===========================");
             }
@@ -45,9 +45,9 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
 					
 					if (squareCheckoutUrlRequest.InitialOrder is not null) {
 						var shipping = await GetAddressByIdAsync(squareCheckoutUrlRequest.InitialOrder.ShippingAddressId);
-						effShippingAddress = await CreateSquareAddressFromNopAddressAsync(shipping);
+						effShippingAddress = await GetAddressAsync(shipping);
 					} else {
-                    effShippingAddress=await CreateSquareAddressFromNopAddressAsync(await GetAddressByIdAsync(currentCustomer.ShippingAddressId));
+                    effShippingAddress=await GetAddressAsync(await GetAddressByIdAsync(currentCustomer.ShippingAddressId));
 					}
 				}
 					
@@ -62,11 +62,11 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
                 CreatePaymentLinkRequest createPaymentLinkRequest;
                 if (squareCheckoutUrlRequest.InitialOrder is not null)
                 {
-                    createPaymentLinkRequest = await CreateCreatePaymentLinkRequestForOrderAsync(squareCheckoutUrlRequest.InitialOrder, effBuyerEmail, effShippingAddress, squarePaymentFlowSettings);
+                    createPaymentLinkRequest = await CreateRequestAsync(squareCheckoutUrlRequest.InitialOrder, effBuyerEmail, effShippingAddress, squarePaymentFlowSettings);
                 }
                 else
                 {
-                    createPaymentLinkRequest = await CreateCreatePaymentLinkRequestByCartAsync(squareCheckoutUrlRequest.Cart, squareCheckoutUrlRequest.StoreId, effBuyerEmail, effShippingAddress, squarePaymentFlowSettings);
+                    createPaymentLinkRequest = await GetPaymentRequestAsync(squareCheckoutUrlRequest.Cart, squarePaymentFlowSettings, squareCheckoutUrlRequest.StoreId, effShippingAddress, effBuyerEmail);
                 }
 
                 var squareClient = CreateSquareClient(squarePaymentFlowSettings);
@@ -88,21 +88,21 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
                     return ("", responseErrors);
                 }
 
-                if (_pluginLogMessagesEnabled)
+                if (_showDebugInfo)
                 {
                     await LogMessageAsync($"Square responce: {JsonConvert.SerializeObject(createPaymentLinkResponse.PaymentLink)}");
                 }
 
                 var checkoutUrl = createPaymentLinkResponse.PaymentLink.Url;
 
-                if (_pluginLogMessagesEnabled)
+                if (_showDebugInfo)
                 {
                     await LogMessageAsync($"CheckoutUrl: {checkoutUrl}");
                 }
 
                 var merchantsResponse = await squareClient.MerchantsApi.ListMerchantsAsync();
                 
-                if (_pluginLogMessagesEnabled)
+                if (_showDebugInfo)
                 {
                     await LogMessageAsync($"merchantsResponse: {JsonConvert.SerializeObject(merchantsResponse?.Merchant)}");
                 }
@@ -121,7 +121,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
                     }
                 }
 
-                if (_pluginLogMessagesEnabled)
+                if (_showDebugInfo)
                 {
                     await LogMessageAsync($"Right CheckoutUrl: {checkoutUrl}");
                 }
@@ -130,7 +130,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
             }
             catch (Exception ex)
             {
-                string errMassage = await HandleExceptionAsync(ex);
+                string errMassage = await LogExceptionAsync(ex);
                 return ("", errMassage);
             }
         }

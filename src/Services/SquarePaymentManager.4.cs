@@ -5,8 +5,6 @@ using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
-using Nop.Core.Domain.Security;
-using Nop.Core.Http;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
@@ -18,7 +16,6 @@ using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Services.Plugins;
 using Nop.Services.Security;
-using Nop.Web.Framework.Infrastructure.Extensions;
 using Square.Models;
 using System;
 using System.Collections.Generic;
@@ -42,7 +39,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
         /// <param name="buyerAddress">Customer's address</param>
         /// <returns>Result of the operation</returns>
         public async Task<CreatePaymentLinkRequest> CreateRequestAsync(Nop.Core.Domain.Orders.Order order, string buyerEmail,
-            Square.Models.Address buyerAddress, SquarePaymentSettings squarePaymentSettings)
+            Square.Models.Address buyerAddress, SquarePaymentFlowSettings squarePaymentSettings)
         {
             //get currency
             var currency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
@@ -51,7 +48,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
 
             var currencyCode = currency.CurrencyCode;
             var log = new StringBuilder();
-            if (_logger)
+            if (_showDebugInfo)
                 log.AppendLine($"ID = {order.Id}");
 
             //get total
@@ -59,12 +56,12 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
             if (squarePaymentSettings.SupportMultiCurrency)
                 total = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(total, currency);
 
-            if (_orderSettings.RoundPricesDuringCalculation)
+            if (_shoppingCartSettings.RoundPricesDuringCalculation)
                 total = await EngineContext.Current.Resolve<IPriceCalculationService>().RoundPriceAsync(total, currency);
 
             total = Math.Round(total, 2);
 
-            if (_logger)
+            if (_showDebugInfo)
                 log.AppendLine($"Total = {total}");
 
             var subTotal = decimal.Zero;
@@ -75,7 +72,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
             //get subTotal
             if (!squarePaymentSettings.IgnoreOrderItems)
             {
-                if (_logger)
+                if (_showDebugInfo)
                     log.AppendLine($"Get Products");
 
                 foreach (var item in await _orderService.GetOrderItemsAsync(order.Id))
@@ -91,7 +88,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
                         discountAmountMoney = new Money((int)(discountAmount * 100), currency.CurrencyCode);
 
                     var product = await _productService.GetProductByIdAsync(item.ProductId);
-                    if (_logger)
+                    if (_showDebugInfo)
                     {
                         log.AppendLine($"Product = {product?.Name}; " +
                                           $"Qty = {item.Quantity}; " +
@@ -127,48 +124,48 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
                         await foreach (var cav in values)
                         {
                             var attributeValuePrice = (await _taxService.GetCheckoutAttributePriceAsync(ca, cav, true, customer)).price;
-                            subTotal += AddOrderLineItem(orderLineItems, attributeValuePrice, $"{cav.Name} ({ca.Name})", currencyCode, log);
+                            subTotal += AddLineItemIfTotalIsGreaterThanZero(orderLineItems, attributeValuePrice, $"{cav.Name} ({ca.Name})", currencyCode, log);
                         }
                 }
 
                 //shipping cost
-                subTotal += AddOrderLineItem(orderLineItems, order.OrderShippingInclTax, "Shipping", currencyCode, log);
+                subTotal += AddLineItemIfTotalIsGreaterThanZero(orderLineItems, order.OrderShippingInclTax, "Shipping", currencyCode, log);
                 //payment method additional fee
-                subTotal += AddOrderLineItem(orderLineItems, order.PaymentMethodAdditionalFeeInclTax, "Payment Charge", currencyCode, log);
+                subTotal += AddLineItemIfTotalIsGreaterThanZero(orderLineItems, order.PaymentMethodAdditionalFeeInclTax, "Payment Charge", currencyCode, log);
 
                 //subtract order discount
-                subTotal -= AddOrderLineItemDiscount(orderLineItemDiscounts, order.OrderDiscount, "Discount", currencyCode, log);
+                subTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(orderLineItemDiscounts, order.OrderDiscount, "Discount", currencyCode, log);
 
                 //subtract redeemed reward points amount
                 if (order.RedeemedRewardPointsEntryId is not null)
                 {
                     var usedReward = await _rewardPointService.GetRewardPointsHistoryEntryByIdAsync(order.RedeemedRewardPointsEntryId.Value);
                     if (usedReward is not null)
-                        subTotal -= AddOrderLineItemDiscount(orderLineItemDiscounts, usedReward.UsedAmount, "Redeemed", currencyCode, log);
+                        subTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(orderLineItemDiscounts, usedReward.UsedAmount, "Redeemed", currencyCode, log);
                 }
 
                 //subtract used gift cards
                 var applieGiftCards = await _giftCardService.GetGiftCardUsageHistoryAsync(order);
                 foreach (var giftCard in applieGiftCards)
-                    subTotal -= AddOrderLineItemDiscount(orderLineItemDiscounts, giftCard.UsedValue, "Gift Card", currencyCode, log);
+                    subTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(orderLineItemDiscounts, giftCard.UsedValue, "Gift Card", currencyCode, log);
 
                 if (subTotal != total)
                 {
                     if (subTotal > total)
-                        subTotal -= AddOrderLineItemDiscount(orderLineItemDiscounts, subTotal - total, "Rounding", currencyCode, log);
+                        subTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(orderLineItemDiscounts, subTotal - total, "Rounding", currencyCode, log);
                     else
-                        subTotal += AddOrderLineItem(orderLineItems, total - subTotal, "Rounding", currencyCode, log);
+                        subTotal += AddLineItemIfTotalIsGreaterThanZero(orderLineItems, total - subTotal, "Rounding", currencyCode, log);
                 }
             }
             else
             {
-                if (_logger)
+                if (_showDebugInfo)
                     log.AppendLine($"Get Total Amounts");
 
-                subTotal += AddOrderLineItem(orderLineItems, total, "Total", currencyCode, log);
+                subTotal += AddLineItemIfTotalIsGreaterThanZero(orderLineItems, total, "Total", currencyCode, log);
             }
 
-            if (_logger)
+            if (_showDebugInfo)
             {
                 log.AppendLine($"OrderLineItems");
                 foreach (var orderLineItem in orderLineItems)
@@ -187,9 +184,9 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
             }
 
             //the success redirect URL after the payment succeeds
-            var redirectUrl = GetRedirectUrl();
+            var redirectUrl = GetCallbackUrl();
 
-            if (_logger)
+            if (_showDebugInfo)
                 await LogMessageAsync($"Buyer email = {buyerEmail}; RedirectUrl = {redirectUrl}");
 
 

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
-using Nop.Core.Http.Extensions;
 using Nop.Core.Infrastructure;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
@@ -35,7 +34,7 @@ public partial class SquarePaymentManager
     /// <param name="buyerAddress">Customer's address</param>
     /// <param name="buyerEmail">Customer's email</param>
     /// <returns>Payment request</returns>
-    public async Task<CreatePaymentLinkRequest> GetPaymentRequestAsync(IList<ShoppingCartItem> cart, SquarePaymentSettings squarePaymentSettings, int storeId, Address buyerAddress, string buyerEmail)
+    public async Task<CreatePaymentLinkRequest> GetPaymentRequestAsync(IList<ShoppingCartItem> cart, SquarePaymentFlowSettings squarePaymentSettings, int storeId, Address buyerAddress, string buyerEmail)
     {
         //get currency
         var currency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
@@ -47,7 +46,7 @@ public partial class SquarePaymentManager
         var customer = await _workContext.GetCurrentCustomerAsync();
 
         var debugLog = new StringBuilder();
-        if (_verboseLogging)
+        if (_showDebugInfo)
             debugLog.AppendLine(PluginNopResourceDisplayName.GetField(PluginLog.DebugLog));
 
         //get order total
@@ -57,7 +56,7 @@ public partial class SquarePaymentManager
         var orderTotalValue = orderTotal.Value;
         if (squarePaymentSettings.SupportMultiCurrency)
             orderTotalValue = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(orderTotalValue, currency);
-        if (_orderSettings.RoundPricesDuringCalculation)
+        if (_shoppingCartSettings.RoundPricesDuringCalculation)
             orderTotalValue = await EngineContext.Current.Resolve<IPriceCalculationService>().RoundPriceAsync(orderTotalValue, currency);
         orderTotalValue = Math.Round(orderTotalValue, 2);
 
@@ -65,7 +64,7 @@ public partial class SquarePaymentManager
         var calculatedTotal = 0M;
         var calcTotal = new Money((int)(100 * orderTotalValue), currencyCode);
 
-        if (_verboseLogging)
+        if (_showDebugInfo)
             debugLog.AppendLine(string.Format(PluginNopResourceDisplayName.GetField(PluginLog.OrderTotal), calcTotal));
 
         //init result lists
@@ -75,7 +74,7 @@ public partial class SquarePaymentManager
         //if required use order line items instead of order total
         if (!squarePaymentSettings.IgnoreOrderItems)
         {
-            if (_verboseLogging)
+            if (_showDebugInfo)
                 debugLog.AppendLine(PluginNopResourceDisplayName.GetField(PluginLog.BreakdownItems));
 
             foreach (var cartItem in cart)
@@ -94,7 +93,7 @@ public partial class SquarePaymentManager
                 if (discount != decimal.Zero)
                     itemDiscountMoney = new Money((int)(100 * discount), currencyCode);
 
-                if (_verboseLogging)
+                if (_showDebugInfo)
                     debugLog.AppendLine(string.Format(PluginNopResourceDisplayName.GetField(PluginLog.ItemBreakdown), product.Name, cartItem.Quantity, itemPriceMoney, discount));
 
                 lineItems.Add(new OrderLineItem(
@@ -118,7 +117,7 @@ public partial class SquarePaymentManager
                     await foreach (var attributeValue in values)
                     {
                         var (attributePriceBase, _) = await _taxService.GetCheckoutAttributePriceAsync(attribute, attributeValue, true, customer);
-                        calculatedTotal += AddLineItem(lineItems, attributePriceBase, $"{attributeValue.Name} ({attribute.Name})", currencyCode, debugLog);
+                        calculatedTotal += AddLineItemIfTotalIsGreaterThanZero(lineItems, attributePriceBase, $"{attributeValue.Name} ({attribute.Name})", currencyCode, debugLog);
                     }
                 }
             }
@@ -127,40 +126,40 @@ public partial class SquarePaymentManager
             var (shippingTotal, _, _) = await EngineContext.Current.Resolve<IOrderTotalCalculationService>().GetShoppingCartShippingTotalAsync(cart, true);
             if (shippingTotal == null || !shippingTotal.HasValue)
                 throw new NopException(PluginNopResourceDisplayName.GetField(PluginLog.ShippingTotalError));
-            calculatedTotal += AddLineItem(lineItems, shippingTotal.Value, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownShipping), currencyCode, debugLog);
+            calculatedTotal += AddLineItemIfTotalIsGreaterThanZero(lineItems, shippingTotal.Value, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownShipping), currencyCode, debugLog);
 
             //calculate for additional fees
             var orderProcessingPaymentFeeBase = await EngineContext.Current.Resolve<IPaymentService>().GetAdditionalHandlingFeeAsync(cart, PluginLog.SystemName);
             (var paymentMethodAdditionalFeeWithTaxBase, _) = await _taxService.GetPaymentMethodAdditionalFeeAsync(orderProcessingPaymentFeeBase, true, customer);
-            calculatedTotal += AddLineItem(lineItems, paymentMethodAdditionalFeeWithTaxBase, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownPaymentFee), currencyCode, debugLog);
-            calculatedTotal -= AddLineItemDiscount(discounts, orderDiscount, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownOrderDiscount), currencyCode, debugLog);
-            calculatedTotal -= AddLineItemDiscount(discounts, redeemedRewardPoints, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownRewardPoint), currencyCode, debugLog);
+            calculatedTotal += AddLineItemIfTotalIsGreaterThanZero(lineItems, paymentMethodAdditionalFeeWithTaxBase, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownPaymentFee), currencyCode, debugLog);
+            calculatedTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(discounts, orderDiscount, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownOrderDiscount), currencyCode, debugLog);
+            calculatedTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(discounts, redeemedRewardPoints, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownRewardPoint), currencyCode, debugLog);
             if (appliedGiftCards != null && appliedGiftCards.Any())
             {
                 foreach (var item in appliedGiftCards)
                 {
-                    calculatedTotal -= AddLineItemDiscount(discounts, item.AmountCanBeUsed, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownGiftCard), currencyCode, debugLog);
+                    calculatedTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(discounts, item.AmountCanBeUsed, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownGiftCard), currencyCode, debugLog);
                 }
             }
 
             //fix possible mismatch
             if (calculatedTotal != orderTotalValue)
             {
-                if (_verboseLogging)
+                if (_showDebugInfo)
                     debugLog.AppendLine(string.Format(PluginNopResourceDisplayName.GetField(PluginLog.BreakdownMismatch), calculatedTotal, orderTotalValue));
                 if (calculatedTotal > orderTotalValue)
-                    calculatedTotal -= AddLineItemDiscount(discounts, calculatedTotal - orderTotalValue, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownMismatchRemove), currencyCode, debugLog);
+                    calculatedTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(discounts, calculatedTotal - orderTotalValue, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownMismatchRemove), currencyCode, debugLog);
                 else
-                    calculatedTotal += AddLineItem(lineItems, orderTotalValue - calculatedTotal, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownMismatchAdjust), currencyCode, debugLog);
+                    calculatedTotal += AddLineItemIfTotalIsGreaterThanZero(lineItems, orderTotalValue - calculatedTotal, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownMismatchAdjust), currencyCode, debugLog);
             }
         }
         else
         {
             //otherwise use order total
-            calculatedTotal += AddLineItem(lineItems, orderTotalValue, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownOrderTotal), currencyCode, debugLog);
+            calculatedTotal += AddLineItemIfTotalIsGreaterThanZero(lineItems, orderTotalValue, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownOrderTotal), currencyCode, debugLog);
         }
 
-        if (_verboseLogging)
+        if (_showDebugInfo)
         {
             debugLog.AppendLine(PluginNopResourceDisplayName.GetField(PluginLog.FinalReview));
             foreach (var item in lineItems)
@@ -173,7 +172,7 @@ public partial class SquarePaymentManager
 
         var refId = Guid.NewGuid().ToString();
         var keyVal = GenerateIdempotencyKey();
-        if (_verboseLogging)
+        if (_showDebugInfo)
             await LogMessageAsync(PluginNopResourceDisplayName.GetField(PluginLog.BreakdownKeys) + buyerEmail + PluginNopResourceDisplayName.GetField(PluginLog.BreakdownIKeys) + keyVal);
 
         return new CreatePaymentLinkRequest.Builder()
@@ -185,7 +184,7 @@ public partial class SquarePaymentManager
                 .Build()
             )
             .PrePopulatedData(new PrePopulatedData(buyerEmail, null, buyerAddress))
-            .CheckoutOptions(new CheckoutOptions(redirectUrl: keyVal, askForShippingAddress: squarePaymentSettings.ValidateAddress))
+            .CheckoutOptions(new CheckoutOptions(redirectUrl: GetCallbackUrl(), askForShippingAddress: squarePaymentSettings.ValidateAddress))
             .Build();
     }
     #endregion

@@ -45,7 +45,7 @@ public partial class SquarePaymentManager
             amountToRefund = await EngineContext.Current.Resolve<IPriceCalculationService>().RoundPriceAsync(amountToRefund, orderCurrency);
 
         var debugLog = new StringBuilder();
-        if (DebugFlag)
+        if (_showDebugInfo)
         {
             debugLog.AppendLine($"Trying to refund {refundPaymentRequest.Order.CaptureTransactionId}, For Order ->{refundPaymentRequest.Order}, Amount -> {refundPaymentRequest.AmountToRefund}");
             debugLog.AppendLine($"Refund Amount in Order currency ->{amountToRefund}, Order Currency -> {orderCurrency}");
@@ -66,7 +66,7 @@ public partial class SquarePaymentManager
             var getPayment = await client.PaymentsApi.GetPaymentAsync(refundPaymentRequest.Order.CaptureTransactionId);
             if (getPayment == null)
             {
-                if (DebugFlag)
+                if (_showDebugInfo)
                 {
                     debugLog.AppendLine($"ERROR: Could not retrieve Square Payment.");
                     await LogMessageAsync(debugLog.ToString());
@@ -74,18 +74,18 @@ public partial class SquarePaymentManager
                 throw new NopException($"Square Order Refund Failed.");
             }
 
-            if (DebugFlag)
+            if (_showDebugInfo)
             {
                 debugLog.AppendLine($"Square Get Payment Result -> {getPayment}");
             }
 
-            HandleError(getPayment.Errors);
+            HandleErrors(getPayment.Errors);
 
             status = getPayment.Payment.Status?.ToUpper();
             switch (status)
             {
                 case "COMPLETED":
-                    if (DebugFlag)
+                    if (_showDebugInfo)
                     {
                         debugLog.AppendLine($"Processing Payment Approved Refund - Step 1.");
                         debugLog.AppendLine($"About to make a Approved Payment refund Request. {refundRequest.ToString()}");
@@ -95,7 +95,7 @@ public partial class SquarePaymentManager
 
                     if (refundPaymentResponse == null)
                     {
-                        if (DebugFlag)
+                        if (_showDebugInfo)
                         {
                             debugLog.AppendLine($"ERROR: Square Refund turned up empty");
                             await LogMessageAsync(debugLog.ToString());
@@ -103,7 +103,7 @@ public partial class SquarePaymentManager
                         throw new NopException($"Square Order Refund Failed.");
                     }
 
-                    if (DebugFlag)
+                    if (_showDebugInfo)
                     {
                         debugLog.AppendLine($"Square Refund Result, By Approved Payment -> {refundPaymentResponse.ToString()}");
                     }
@@ -121,7 +121,7 @@ public partial class SquarePaymentManager
 
                         if (retreiveRefund == null)
                         {
-                            if (DebugFlag)
+                            if (_showDebugInfo)
                             {
                                 debugLog.AppendLine($"ERROR: Square Refund turned up empty");
                                 await LogMessageAsync(debugLog.ToString());
@@ -129,7 +129,7 @@ public partial class SquarePaymentManager
                             throw new NopException($"Square Order Refund Failed.");
                         }
 
-                        if (DebugFlag)
+                        if (_showDebugInfo)
                         {
                             debugLog.AppendLine($"Processing Payment Approved Refund - Step 3 - Attempt {attempt}. Square retrieve refund Result, By Approved Payment -> {retreiveRefund.ToString()}");
                         }
@@ -143,7 +143,7 @@ public partial class SquarePaymentManager
                     refundPaymentResponse = null;
                     break;
                 case "APPROVED":
-                    if (DebugFlag)
+                    if (_showDebugInfo)
                     {
                         debugLog.AppendLine($"Processing Payment Void Refund - Step 1.");
                     }
@@ -152,7 +152,7 @@ public partial class SquarePaymentManager
 
                     if (cancelVoidResponse == null)
                     {
-                        if (DebugFlag)
+                        if (_showDebugInfo)
                         {
                             debugLog.AppendLine($"ERROR: Square Refund turned up empty");
                             await LogMessageAsync(debugLog.ToString());
@@ -160,7 +160,7 @@ public partial class SquarePaymentManager
                         throw new NopException($"Square Order Refund Failed.");
                     }
 
-                    if (DebugFlag)
+                    if (_showDebugInfo)
                     {
                         debugLog.AppendLine($"Square Refund Result, By Void Payment -> {cancelVoidResponse.ToString()}");
                     }
@@ -172,7 +172,7 @@ public partial class SquarePaymentManager
             }
             if ((string.IsNullOrWhiteSpace(status)) || (status == "PENDING") || (status == "TERMINATED"))
             {
-                if (DebugFlag)
+                if (_showDebugInfo)
                 {
                     debugLog.AppendLine($"ERROR: Square Refund Status -> {status}");
                     await LogMessageAsync(debugLog.ToString());
@@ -183,7 +183,7 @@ public partial class SquarePaymentManager
                 };
             }
 
-            if (DebugFlag)
+            if (_showDebugInfo)
             {
                 await LogMessageAsync(debugLog.ToString());
             }
@@ -194,13 +194,13 @@ public partial class SquarePaymentManager
         }
         catch (Exception ex)
         {
-            if (DebugFlag)
+            if (_showDebugInfo)
             {
                 debugLog.AppendLine($"ERROR: Error Message -> {ex.Message}");
                 await LogMessageAsync(debugLog.ToString());
             }
             var response = new PaymentResponse<bool>();
-            response.Error = await GetSquareErrors(ex);
+            response.Error = await GetErrorMessage(ex);
             return response;
         }
     }

@@ -14,9 +14,6 @@ using Newtonsoft.Json;
 using Square;
 using Square.Exceptions;
 using System.Net.Http;
-using Square.Authentication;
-using Nop.Core.Domain.Localization;
-using Square.Http.Client;
 using System.Net.Http.Headers;
 using Address = Square.Models.Address;
 using Square.Models;
@@ -67,7 +64,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
             {
                 message = apiException.Message;
                 await _logger.ErrorAsync($"Error: {apiException.Message}", apiException, await _workContext.GetCurrentCustomerAsync());
-                if (_showLogs is true)
+                if (_showDebugInfo is true)
                 {
                     StringBuilder stringBuilder = new StringBuilder();
                     stringBuilder.AppendLine($"Error on ValidateCredentials:{message}");
@@ -83,7 +80,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
             {
                 message = exception.Message;
                 await _logger.ErrorAsync($"Error: {exception.Message}", exception, await _workContext.GetCurrentCustomerAsync());
-                if (_showLogs is true)
+                if (_showDebugInfo is true)
                 {
                     await LogMessageAsync($"Error on ValidateCredentials:{message}");
                 }

@@ -55,6 +55,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
         private readonly CurrencySettings _currencySettings;
         private readonly bool _showDebugInfo;
         private ZENDATRALogger _zendatraLogger;
+        private const string PLUGIN_NAME = "Square Payment Flow:";
 
         #endregion
 
@@ -176,6 +177,11 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
         }
 
         /// <summary>
+        /// Generates a unique key for a Square request
+        /// </summary>
+        private static string GenerateIdempotencyKey() => Guid.NewGuid().ToString();
+
+        /// <summary>
         /// Add the given Applied Discount to the Discount List if the amount is greater than zero
         /// </summary>
         private decimal AddAppliedDiscountIfTotalIsGreaterThanZero(IList<OrderLineItemDiscount> appliedDiscountsCollection, decimal amountInNopCurrency, string appliedDiscountName, string currency, StringBuilder footer)
@@ -235,116 +241,6 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
             var squareClient = squareClientBuilder.Build();
 
             return squareClient;
-        }
-
-        /// <summary>
-        /// Prepare create payment link request based on the specific order
-        /// </summary>
-        private async Task<CreatePaymentLinkRequest> PrepareCreatePaymentLinkRequestAsync(Nop.Core.Domain.Orders.Order order, string buyerEmail, Square.Models.Address buyerAddress, SquarePaymentFlowSettings squarePaymentSettings)
-        {
-            order = order ?? throw new NopException("Order is null");
-            buyerEmail = buyerEmail ?? throw new NopException("Buyer Email is null");
-            buyerAddress = buyerAddress ?? throw new NopException("Buyer Address is null");
-
-            var nopCommerceStoreCurrency = (await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId))?.CurrencyCode;
-            var note = $"Nop commerce - Order #{order.Id}";
-            StringBuilder footer = new StringBuilder();
-            var appliedDiscounts = new List<OrderLineItemDiscount>();
-            var lineItems = new List<OrderLineItem>();
-            var giftCardsUsed = (await _giftCardService.GetGiftCardUsageHistoryAsync(order)).Sum(history => history.UsedValue);
-            var rewardPointsEntry = order.RedeemedRewardPointsEntryId.HasValue
-                ? await _rewardPointService.GetRewardPointsHistoryEntryByIdAsync(order.RedeemedRewardPointsEntryId.Value)
-                : null;
-            var subtotal = AddLineItemIfTotalIsGreaterThanZero(lineItems, order.OrderSubTotalExclTax, "Subtotal", nopCommerceStoreCurrency, footer);
-            var totalDiscount = AddAppliedDiscountIfTotalIsGreaterThanZero(appliedDiscounts, order.OrderDiscount, "Total Discount", nopCommerceStoreCurrency, footer);
-            var paymentFee = AddLineItemIfTotalIsGreaterThanZero(lineItems, order.PaymentMethodAdditionalFeeExclTax, "Payment Fee", nopCommerceStoreCurrency, footer);
-            var shipping = AddLineItemIfTotalIsGreaterThanZero(lineItems, order.OrderShippingExclTax, "Shipping", nopCommerceStoreCurrency, footer);
-            var taxOnShipping = AddLineItemIfTotalIsGreaterThanZero(lineItems, order.OrderShippingInclTax - order.OrderShippingExclTax, "Tax On Shipping", nopCommerceStoreCurrency, footer);
-            var orderTax = AddLineItemIfTotalIsGreaterThanZero(lineItems, order.OrderTax, "Tax", nopCommerceStoreCurrency, footer);
-            var giftCardsAmount = AddAppliedDiscountIfTotalIsGreaterThanZero(appliedDiscounts, giftCardsUsed, "Gift card", nopCommerceStoreCurrency, footer);
-            var rewardPointsAmount = AddAppliedDiscountIfTotalIsGreaterThanZero(appliedDiscounts, rewardPointsEntry?.UsedAmount ?? 0, "Reward Points", nopCommerceStoreCurrency, footer);
-            var orderTotal = subtotal - totalDiscount - giftCardsAmount - rewardPointsAmount + paymentFee + shipping + taxOnShipping + orderTax;
-            var callbackUrl = GetCallbackUrl();
-            if (_showDebugInfo)
-                footer.AppendLine($"Order items will be {string.Join(" + ", lineItems.Select(l => $"{l.Name}({l.BasePriceMoney})"))}");
-            if (_showDebugInfo)
-                footer.AppendLine($"Discount items will be {string.Join(" + ", appliedDiscounts.Select(l => $"{l.Name}({l.AmountMoney})"))}");
-            if (_showDebugInfo)
-                footer.AppendLine($"callbackUrl {callbackUrl} ");
-
-            var orderTotalMoney = new Money((int)(orderTotal * 100), nopCommerceStoreCurrency);
-            if (_showDebugInfo)
-                footer.AppendLine($"Order total of {orderTotalMoney} ");
-
-            var quickPay = new QuickPay(
-                name: string.Format(squarePaymentSettings.PaymentLinkDescriptionTemplate, order.Id),
-                locationId: squarePaymentSettings.ActiveLocationId,
-                priceMoney: orderTotalMoney
-            );
-
-            var order1 = new Square.Models.Order(
-                locationId: squarePaymentSettings.ActiveLocationId,
-                discounts: appliedDiscounts,
-                lineItems: lineItems,
-                taxes: null,
-                rewards: null,
-                netAmounts: null
-            );
-
-            var paymentLinkBuilder = new CheckoutOptions.Builder();
-            paymentLinkBuilder.AskForShippingAddress(true);
-            paymentLinkBuilder.AllowTipping(false);
-            paymentLinkBuilder.RedirectUrl(callbackUrl);
-
-            var createOrderBuilder = new CreatePaymentLinkRequest.Builder();
-            createOrderBuilder.IdempotencyKey(Guid.NewGuid().ToString());
-            createOrderBuilder.Description(note);
-            createOrderBuilder.CheckoutOptions(paymentLinkBuilder.Build());
-            createOrderBuilder.QuickPay(quickPay);
-            createOrderBuilder.PrePopulatedData(new PrePopulatedData(buyerEmail, buyerAddress: buyerAddress));
-            createOrderBuilder.Order(order1);
-            var createLink = createOrderBuilder.Build();
-
-            return createLink;
-        }
-
-        /// <summary>
-        /// Prepare create payment link request based on the shopping cart
-        /// </summary>
-        private async Task<CreatePaymentLinkRequest> PrepareCreatePaymentLinkRequestAsync(IList<Nop.Core.Domain.Orders.ShoppingCartItem> cart, int storeId, string buyerEmail, Square.Models.Address buyerAddress, SquarePaymentFlowSettings squarePaymentSettings)
-        {
-            var orderProcessingService = EngineContext.Current.Resolve<IOrderProcessingService>();
-            var placeOrderResult = await orderProcessingService.PlaceOrderAsync(new ProcessPaymentRequest
-            {
-                StoreId = storeId,
-                CustomerId = cart.FirstOrDefault()?.CustomerId ?? 0,
-                OrderGuid = Guid.NewGuid()
-            });
-
-            var createLink = await PrepareCreatePaymentLinkRequestAsync(placeOrderResult.PlacedOrder, buyerEmail, buyerAddress, squarePaymentSettings);
-
-            return createLink;
-        }
-
-        /// <summary>
-        /// Prepare Square address
-        /// </summary>
-        private async Task<Square.Models.Address> PrepareBuyerAddressAsync(Nop.Core.Domain.Common.Address nopAddress)
-        {
-            nopAddress = nopAddress ?? throw new NopException("Address is null");
-
-            var country = await _countryService.GetCountryByIdAsync(nopAddress.CountryId ?? 0);
-            var stateProvince = await _stateProvinceService.GetStateProvinceByIdAsync(nopAddress.StateProvinceId ?? 0);
-
-            var buyerAddressBuilder = new Square.Models.Address.Builder();
-            buyerAddressBuilder.AddressLine1(nopAddress.Address1);
-            buyerAddressBuilder.AdministrativeDistrictLevel1(stateProvince?.Name);
-            buyerAddressBuilder.Locality(nopAddress.City);
-            buyerAddressBuilder.PostalCode(nopAddress.ZipPostalCode);
-            buyerAddressBuilder.Country(country?.TwoLetterIsoCode);
-            var address = buyerAddressBuilder.Build();
-
-            return address;
         }
 
         #endregion
@@ -509,29 +405,6 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
         #endregion
 
         #region Methods
-
-        /// <summary>
-        /// Create a Square checkout URL
-        /// </summary>
-        public async Task<(string CheckoutUrl, string OrderID)> CreateCheckoutUrlAsync(MelveVo.Plugin.Payments.SquarePaymentFlow.Domain.SquareCheckoutUrlRequest squareCheckoutUrlRequest)
-        {
-            if (_showDebugInfo)
-            {
-                await LogMessageAsync($"Inside PaymentCreateLinkAsync Create Checkout URL. Selected Location: {squareCheckoutUrlRequest.squarePaymentSettings.ActiveLocationId}");
-            }
-            var squareClient = CreateSquareClient(squareCheckoutUrlRequest.squarePaymentSettings);
-
-            //prepare create payment link request
-            //for existing NopOrder or for given shopping cart
-            var createLink = squareCheckoutUrlRequest.order != null
-                ? await PrepareCreatePaymentLinkRequestAsync(squareCheckoutUrlRequest.order, squareCheckoutUrlRequest.buyerEmail, squareCheckoutUrlRequest.address, squareCheckoutUrlRequest.squarePaymentSettings)
-                : await PrepareCreatePaymentLinkRequestAsync(squareCheckoutUrlRequest.cart, squareCheckoutUrlRequest.storeId, squareCheckoutUrlRequest.buyerEmail, squareCheckoutUrlRequest.address, squareCheckoutUrlRequest.squarePaymentSettings);
-
-            //create payment link
-            var response = await squareClient.CheckoutApi.CreatePaymentLinkAsync(createLink);
-
-            return (response?.PaymentLink?.Url, response?.PaymentLink?.OrderId);
-        }
 
         /// <summary>
         /// Captures payment
