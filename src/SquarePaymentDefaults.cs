@@ -21,6 +21,11 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow
         public const string ConfirmPageRoute = "Plugin.Payments.SquarePaymentFlow.ConfirmPage";
 
         /// <summary>
+        /// Gets the route name of Square's webhook
+        /// </summary>
+        public const string WebhookRoute = "Plugin.Payments.SquarePaymentFlow.Webhook";
+
+        /// <summary>
         /// Gets the user agent of the calls to Square
         /// </summary>
         public const string UserAgent = "MelveVo-SquarePaymentFlow-plugin";

@@ -212,7 +212,8 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
                 showDebugInfo = squarePaymentSettings.showDebugInfo,
                 SerialNumber = squarePaymentSettings.SerialNumber,
                 IsRegisted = _testDataPlugin.IsRegisted,
-                StoreUrl = _testDataPlugin.StoreUrl
+                StoreUrl = _testDataPlugin.StoreUrl,
+                WebhookUrl = Url.RouteUrl(SquarePaymentDefaults.WebhookRoute, null, _webHelper.GetCurrentRequestProtocol())
             };
 
             if (!string.IsNullOrEmpty(model.PersonalAccessToken))

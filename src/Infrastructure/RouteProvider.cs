@@ -17,7 +17,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Infrastructure
             endpointRouteBuilder.MapControllerRoute(SquarePaymentDefaults.ConfirmPageRoute, "Plugins/SquarePaymentFlow/ConfirmPage",
                 new { controller = "SquarePaymentFlowPayment", action = "ConfirmPage" });
 
-            endpointRouteBuilder.MapControllerRoute("Plugin.Payments.SquarePaymentFlow.Webhook", "Plugins/SquarePaymentFlow/Webhook",
+            endpointRouteBuilder.MapControllerRoute(SquarePaymentDefaults.WebhookRoute, "Plugins/SquarePaymentFlow/Webhook",
                 new { controller = "SquarePaymentFlowPayment", action = "WebhookEventsHandler" });
 
             endpointRouteBuilder.MapControllerRoute("Plugin.Payments.SquarePaymentFlow.Error", SquarePaymentFlowDefaults.CheckoutResultFailureUrl.TrimStart('/'),
