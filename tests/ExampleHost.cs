@@ -79,6 +79,21 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Tests
         }
 
         /// <summary>
+        /// Gets the Square checkout URL the payment info step links to
+        /// </summary>
+        public async Task<string> GetCheckoutUrlAsync() =>
+            System.Text.RegularExpressions.Regex.Match(await GetPageAsync("/Checkout/PaymentInfo"), "class=\"square-checkout\" href=\"([^\"]+)\"").Groups[1].Value;
+
+        /// <summary>
+        /// Gets the Square order behind a checkout URL
+        /// </summary>
+        public static Square.Models.Order GetSquareOrder(string checkoutUrl, out Square.Models.PaymentLink paymentLink)
+        {
+            Assert.True(Square.SquareService.TryGetCheckout("EXAMPLE-MERCHANT", checkoutUrl.Split('/').Last(), out paymentLink, out var order), checkoutUrl);
+            return order;
+        }
+
+        /// <summary>
         /// Pays at the Square stand-in's hosted checkout page of the URL; returns the Square order id handed back
         /// </summary>
         public async Task<string> PayAsync(string checkoutUrl, string email = "")
