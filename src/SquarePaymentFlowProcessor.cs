@@ -242,7 +242,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow
             if (refundPaymentRequest == null)
                 throw new ArgumentException(nameof(refundPaymentRequest));
 
-            var processResponse = await _squarePaymentManager.CreateRefundAsync(refundPaymentRequest);
+            var processResponse = await _squarePaymentManager.RefundPaymentAsync(refundPaymentRequest);
 
             if (processResponse?.ResponseValue != true)
                 throw new NopException(processResponse?.Error);

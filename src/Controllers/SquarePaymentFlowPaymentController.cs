@@ -10,6 +10,7 @@ using MelveVo.Plugin.Payments.SquarePaymentFlow.Models;
 using MelveVo.Plugin.Payments.SquarePaymentFlow.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Newtonsoft.Json;
 using Nop.Core;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
@@ -362,8 +363,15 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
         }
 
         [HttpPost]
-        public async Task<IActionResult> WebhookEventsHandler(WebhookEventResponce responce)
+        public async Task<IActionResult> WebhookEventsHandler()
         {
+            var requestBody = string.Empty;
+            using (var reader = new StreamReader(Request.Body, Encoding.UTF8))
+            {
+                requestBody = await reader.ReadToEndAsync();
+            }
+            var responce = JsonConvert.DeserializeObject<WebhookEventResponce>(requestBody);
+
             if(showDebugInfo)
                 await LogPayMessage($@"Webhook Event Receiving. MerchantId: {responce.MerchantId} LocationId: {responce.LocationId} EventType: {responce.EventType} EntityId: {responce.EntityId}");
 
@@ -379,12 +387,6 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
 
             try
             {
-                var requestBody = string.Empty;
-                using (var reader = new StreamReader(Request.Body, Encoding.UTF8))
-                {
-                    requestBody = await reader.ReadToEndAsync();
-                }
-
                 if(showDebugInfo)
                     await LogPayMessage(string.Format("Square Payment Flow: Path {0}, Body {1}", Request.Path.ToString(), requestBody));
 
@@ -398,8 +400,9 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
                     return Ok();
                 }
                 
-                var customerOrderId = 0;
-                var order = await _orderService.GetOrderByIdAsync(customerOrderId);
+                var payment = (await _squarePaymentManager.GetPaymentAsync(responce.EntityId, _squarePaymentFlowSettings)).ResponseValue;
+                var squareOrder = payment == null ? null : (await _squarePaymentManager.GetOrderAsync(payment.OrderId, _squarePaymentFlowSettings)).ResponseValue;
+                var order = Guid.TryParse(squareOrder?.ReferenceId, out var customerOrderId) ? await _orderService.GetOrderByGuidAsync(customerOrderId) : null;
                 if(order == null)
                 {
                     if(showDebugInfo) 
@@ -410,8 +413,8 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
 
                 if (_orderProcessingService.CanMarkOrderAsPaid(order))
                 {
-                    var captureTransactionId = string.Empty;
-                    var captureTransactionResult = string.Empty;
+                    var captureTransactionId = payment.Id;
+                    var captureTransactionResult = payment.Status;
 
                     var sb = new StringBuilder();
                     sb.AppendLine($"Webhook Square Payment result: Payment Status {captureTransactionId} is {captureTransactionResult}");
