@@ -160,7 +160,8 @@ namespace Example.Controllers
         private async Task<(Order order, IPaymentMethod method, bool canRePost)> GetOrderAsync(int orderId)
         {
             var order = await _orderService.GetOrderByIdAsync(orderId);
-            if (order == null || (order.CustomerId != (await _workContext.GetCurrentCustomerAsync()).Id && !(await _workContext.GetCurrentCustomerAsync()).IsAdmin))
+            var customer = await _workContext.GetCurrentCustomerAsync();
+            if (order == null || (order.CustomerId != customer.Id && !customer.IsAdmin))
                 return (null, null, false);
 
             var method = await _paymentPluginManager.LoadPluginBySystemNameAsync(order.PaymentMethodSystemName);

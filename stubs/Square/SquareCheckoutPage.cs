@@ -66,7 +66,7 @@ namespace Square
                 html.Append("<form method=\"post\" action=\"").Append(E(action)).Append("\"><label>Email <input type=\"email\" name=\"email\" value=\"")
                     .Append(E(link.PrePopulatedData?.BuyerEmail)).Append("\"></label> <button type=\"submit\">Pay</button></form>");
             else
-                html.Append("<p>This order has been paid.</p>");
+                html.Append("<p>This order has been paid (payment <span class=\"payment-id\">").Append(E(order.Tenders.FirstOrDefault()?.PaymentId)).Append("</span>).</p>");
             return html.Append("</body></html>").ToString();
         }
     }
