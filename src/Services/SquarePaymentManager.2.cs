@@ -70,5 +70,6 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
             }
 
             return error;
-        }    }
+        }
+    }
 }
