@@ -29,6 +29,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow
             ["Admin.MelveVo.Plugin.Payments.SquarePaymentFlow.AdditionalFeePercentage"] = "Additional fee. Use percentage",
             ["Admin.MelveVo.Plugin.Payments.SquarePaymentFlow.showDebugInfo"] = "Show debug info",
             ["Admin.MelveVo.Plugin.Payments.SquarePaymentFlow.WebhookUrl"] = "Webhook URL",
+            ["Admin.MelveVo.Plugin.Payments.SquarePaymentFlow.WebhookSignatureKey"] = "Webhook signature key",
             ["Admin.MelveVo.Plugin.Payments.SquarePaymentFlow.SquareVersion"] = "Square version",
             ["Admin.MelveVo.Plugin.Payments.SquarePaymentFlow.SerialNumber"] = "Serial number",
             ["Admin.MelveVo.Plugin.Payments.SquarePaymentFlow.StoreUrl"] = "Store URL",

@@ -44,6 +44,11 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow
         /// Serial nubmer
         /// </summary>
         public string SerialNumber { get; set; }
+
+        /// <summary>
+        /// Gets or sets the signature key of the Square webhook subscription
+        /// </summary>
+        public string WebhookSignatureKey { get; set; }
         
     }
 }

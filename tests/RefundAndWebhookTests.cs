@@ -14,10 +14,11 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Tests
     public class RefundAndWebhookTests
     {
         private const string WebhookPath = "/Plugins/SquarePaymentFlow/Webhook";
+        private const string SignatureKey = "EXAMPLE-SIGNATURE-KEY";
 
         private static async Task<(Order order, string paymentId)> PayAsync(ExampleHost host, bool comeBack)
         {
-            await host.StartCheckoutAsync(("CreateOrderModeId", "0"), ("AdditionalFee", "1.5"));
+            await host.StartCheckoutAsync(("CreateOrderModeId", "0"), ("AdditionalFee", "1.5"), ("WebhookSignatureKey", SignatureKey));
             var checkoutUrl = (await host.PostAsync("/Checkout/Confirm")).Headers.Location.OriginalString;
             var squareOrderId = await host.PayAsync(checkoutUrl);
             if (comeBack)
@@ -57,11 +58,11 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Tests
             Assert.Null((await GetSquarePaymentAsync(paymentId)).RefundedMoney);
         }
 
-        private static Task<HttpResponseMessage> PostWebhookAsync(ExampleHost host, string eventType, string paymentId, string signature = null)
+        private static Task<HttpResponseMessage> PostWebhookAsync(ExampleHost host, string eventType, string paymentId, string key = SignatureKey)
         {
             var body = $"{{\"merchant_id\":\"EXAMPLE-MERCHANT\",\"location_id\":\"EXAMPLE-LOCATION-MAIN\",\"event_type\":\"{eventType}\",\"entity_id\":\"{paymentId}\"}}";
             var request = new HttpRequestMessage(HttpMethod.Post, WebhookPath) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
-            request.Headers.Add("x-square-hmacsha256-signature", signature ?? Cryptography.GetHMACSHA1(WebhookPath + body, ""));
+            request.Headers.Add("x-square-hmacsha256-signature", Cryptography.GetHMACSHA1(WebhookPath + body, key));
             return host.Client.SendAsync(request);
         }
 
@@ -72,6 +73,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Tests
             var (order, paymentId) = await PayAsync(host, false);
 
             Assert.Equal(HttpStatusCode.OK, (await PostWebhookAsync(host, "payment.updated", paymentId, "wrong")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await PostWebhookAsync(host, "payment.updated", paymentId, "")).StatusCode);
             Assert.Equal(HttpStatusCode.OK, (await PostWebhookAsync(host, "payment.created", paymentId)).StatusCode);
             Assert.Equal(PaymentStatus.Pending, order.PaymentStatus);
 

@@ -375,7 +375,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
             if(showDebugInfo)
                 await LogPayMessage($@"Webhook Event Receiving. MerchantId: {responce.MerchantId} LocationId: {responce.LocationId} EventType: {responce.EventType} EntityId: {responce.EntityId}");
 
-            if (!responce.EventType.Equals(@"payment.updated"))
+            if (!@"payment.updated".Equals(responce.EventType))
                 return Ok();
 
             var sqSignHeader = Request.Headers[@"x-square-hmacsha256-signature"];
@@ -392,8 +392,8 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
 
                 var content = Request.Path.ToString() + requestBody;
 
-                var hashString = Cryptography.GetHMACSHA1(content, "");
-                if(hashString.Equals((string)sqSignHeader) == false)
+                var hashString = Cryptography.GetHMACSHA1(content, _squarePaymentFlowSettings.WebhookSignatureKey ?? "");
+                if(string.IsNullOrEmpty(_squarePaymentFlowSettings.WebhookSignatureKey) || hashString.Equals((string)sqSignHeader) == false)
                 {
                     if(showDebugInfo)
                         await LogPayMessage($"Square Payment Flow: Webhook Security Error. webHMACString is: {hashString} and transaction.webhookInfo.x_signature is: {sqSignHeader}");

@@ -213,7 +213,8 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
                 SerialNumber = squarePaymentSettings.SerialNumber,
                 IsRegisted = _testDataPlugin.IsRegisted,
                 StoreUrl = _testDataPlugin.StoreUrl,
-                WebhookUrl = Url.RouteUrl(SquarePaymentDefaults.WebhookRoute, null, _webHelper.GetCurrentRequestProtocol())
+                WebhookUrl = Url.RouteUrl(SquarePaymentDefaults.WebhookRoute, null, _webHelper.GetCurrentRequestProtocol()),
+                WebhookSignatureKey = squarePaymentSettings.WebhookSignatureKey
             };
 
             if (!string.IsNullOrEmpty(model.PersonalAccessToken))
@@ -328,9 +329,11 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
             squarePaymentSettings.AdditionalFeePercentage = model.AdditionalFeePercentage;
             squarePaymentSettings.showDebugInfo = model.showDebugInfo;
             squarePaymentSettings.SerialNumber = string.IsNullOrEmpty(model.SerialNumber)? "": model.SerialNumber.Trim();
+            squarePaymentSettings.WebhookSignatureKey = model.WebhookSignatureKey;
 
             await _settingService.SaveSettingAsync(squarePaymentSettings,x => x.showDebugInfo, 0, false);
             await _settingService.SaveSettingAsync(squarePaymentSettings, x => x.SerialNumber, 0, false);
+            await _settingService.SaveSettingAsync(squarePaymentSettings, x => x.WebhookSignatureKey, 0, false);
 
             await _settingService.SaveSettingOverridablePerStoreAsync(squarePaymentSettings, x => x.PersonalAccessToken, model.PersonalAccessToken_OverrideForStore, storeScope, false);
             await _settingService.SaveSettingOverridablePerStoreAsync(squarePaymentSettings, x => x.ApplicationID, model.ApplicationID_OverrideForStore, storeScope, false);

@@ -6,7 +6,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Extentions {
     public static class Cryptography {
         public static string GetHMACSHA1(string plaintext, string keytext) {
             byte[] dataToHash = Encoding.UTF8.GetBytes(plaintext);
-            var hasher = new HMACSHA1(Encoding.UTF8.GetBytes(keytext));
+            using var hasher = new HMACSHA1(Encoding.UTF8.GetBytes(keytext));
 
             return BitConverter.ToString(hasher.ComputeHash(dataToHash)).Replace("-", "").ToLower();
         }

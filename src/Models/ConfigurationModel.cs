@@ -78,6 +78,9 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Models
         [NopResourceDisplayName("Admin.MelveVo.Plugin.Payments.SquarePaymentFlow.WebhookUrl")]
         public string WebhookUrl { get; set; }
 
+        [NopResourceDisplayName("Admin.MelveVo.Plugin.Payments.SquarePaymentFlow.WebhookSignatureKey")]
+        public string WebhookSignatureKey { get; set; }
+
         [NopResourceDisplayName("Admin.MelveVo.Plugin.Payments.SquarePaymentFlow.SquareVersion")]
         public string SquareVersion { get; set; }
 
