@@ -27,12 +27,16 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Tests
             var response = await host.Client.GetAsync($"/Plugins/SquarePaymentFlow/ConfirmPage?orderId={squareOrderId}");
 
             Assert.Equal("/orderdetails/1", response.Headers.Location.OriginalString);
+            Assert.Empty(host.Resolve<MemoryRepository<ShoppingCartItem>>().Table);
+            await host.PostAsync("/ShoppingCart/Add?productId=1&quantity=2");
+            await host.PostAsync("/ShoppingCart/Add?productId=2&quantity=1");
+            response = await host.Client.GetAsync($"/Plugins/SquarePaymentFlow/ConfirmPage?orderId={squareOrderId}");
+            Assert.Equal("/orderdetails/1", response.Headers.Location.OriginalString);
             var order = Assert.Single(host.Orders);
             var paymentId = ExampleHost.GetSquareOrder(checkoutUrl, out _).Tenders.Single().Id;
             Assert.Equal((Guid.Parse(squareOrder.ReferenceId), 51.50m, PaymentStatus.Paid, paymentId),
                 (order.OrderGuid, order.OrderTotal, order.PaymentStatus, order.CaptureTransactionId));
             Assert.Contains($"Payment result: for {paymentId}! Payment Status COMPLETED", await host.GetPageAsync("/orderdetails/1"));
-            Assert.Empty(host.Resolve<MemoryRepository<ShoppingCartItem>>().Table);
         }
 
         [Fact]
@@ -48,8 +52,10 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Tests
             Assert.Equal(("1 Main Street", "New York", "NY", "10001", "US"), (address.AddressLine1, address.Locality, address.AdministrativeDistrictLevel1, address.PostalCode, address.Country));
             Assert.Equal("admin@example.com", link.PrePopulatedData.BuyerEmail);
 
-            await host.SaveSettingsAsync();
-            ExampleHost.GetSquareOrder(await host.GetCheckoutUrlAsync(), out link);
+            await host.SaveSettingsAsync(("UseSandbox", "false"));
+            var checkoutUrl = await host.GetCheckoutUrlAsync();
+            Assert.StartsWith("https://connect.squareup.com/", checkoutUrl);
+            ExampleHost.GetSquareOrder(checkoutUrl, out link);
             Assert.Null(link.PrePopulatedData.BuyerAddress);
         }
 

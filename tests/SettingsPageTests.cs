@@ -63,9 +63,12 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Tests
             await host.SaveSettingsAsync();
             await host.Client.GetAsync("/Admin/ChangeStoreScopeConfiguration?storeid=2");
 
-            await host.SaveSettingsAsync(("AdditionalFee", "3"), ("AdditionalFee_OverrideForStore", "true"), ("IgnoreOrderItems", "true"));
+            await host.SaveSettingsAsync(("AdditionalFee", "3"), ("AdditionalFee_OverrideForStore", "true"), ("IgnoreOrderItems", "true"),
+                ("LocationId", "EXAMPLE-LOCATION-CLOSED"), ("LocationId_OverrideForStore", "true"));
 
             Assert.Equal((3m, false), ((await host.LoadSettingsAsync(2)).AdditionalFee, (await host.LoadSettingsAsync(2)).IgnoreOrderItems));
+            Assert.True(await host.Resolve<Nop.Services.Configuration.ISettingService>().SettingExistsAsync(await host.LoadSettingsAsync(2), settings => settings.LocationId, 2));
+            Assert.Equal("EXAMPLE-LOCATION-MAIN", (await host.LoadSettingsAsync(2)).LocationId);
             Assert.Equal((0m, false), ((await host.LoadSettingsAsync()).AdditionalFee, (await host.LoadSettingsAsync()).IgnoreOrderItems));
             Assert.Contains("checked=\"checked\" data-val=\"true\" data-val-required=\"The AdditionalFee_OverrideForStore field is required.\" id=\"AdditionalFee_OverrideForStore\"",
                 await host.GetPageAsync(ExampleHost.SettingsUrl));

@@ -274,7 +274,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
                 {
                     order = await _orderService.GetOrderByGuidAsync(orderGuid);
                 }
-                else
+                else if((order = await _orderService.GetOrderByGuidAsync(orderGuid)) == null)
                 {
                     Address billingMap = null;
                     if(customer.BillingAddressId != null && customer.BillingAddressId != 0)

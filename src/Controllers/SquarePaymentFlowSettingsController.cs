@@ -244,7 +244,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
                         var location = locations.First();
                         squarePaymentSettings.LocationId = location.Id;
                         model.LocationId = location.Id;
-                        await _settingService.SaveSettingOverridablePerStoreAsync(squarePaymentSettings, x => x.LocationId, model.LocationId_OverrideForStore, storeScope, false);
+                        await _settingService.SaveSettingOverridablePerStoreAsync(squarePaymentSettings, x => x.LocationId, await _settingService.SettingExistsAsync(squarePaymentSettings, x => x.LocationId, storeScope), storeScope, false);
                     }
                 }
                 else

@@ -117,7 +117,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
                     }
                     else
                     {
-                        checkoutUrl = $"https://connect.squareup.com/v2/merchants/{merchant.Id}/checkouts/{createPaymentLinkResponse.PaymentLink.OrderId}";
+                        checkoutUrl = $"https://connect.squareup.com/v2/merchants/{merchant.Id}/checkouts/{createPaymentLinkResponse.PaymentLink.Id}";
                     }
                 }
 

@@ -27,7 +27,7 @@ namespace Square
         }
 
         /// <summary>
-        /// The buyer pays at the hosted checkout <paramref name="checkoutId"/> (payment link id or its order id) of the merchant.
+        /// The buyer pays at the hosted checkout <paramref name="checkoutId"/> (payment link id) of the merchant.
         /// Returns the URL the buyer is redirected to (the link's redirect URL plus <c>orderId</c>), or null if there is no such checkout.
         /// Throws <see cref="ApiException"/> if the order was already paid.
         /// </summary>
@@ -40,7 +40,7 @@ namespace Square
             }
         }
 
-        /// <summary>Looks up a hosted checkout (by link id or order id) and returns copies of its link and order.</summary>
+        /// <summary>Looks up a hosted checkout (by link id) and returns copies of its link and order.</summary>
         public static bool TryGetCheckout(string merchantId, string checkoutId, out PaymentLink paymentLink, out Order order)
         {
             lock (_lock)
@@ -207,7 +207,7 @@ namespace Square
         }
 
         public PaymentLink FindLink(string checkoutId) =>
-            checkoutId == null ? null : _links.Values.FirstOrDefault(l => l.Id == checkoutId || l.OrderId == checkoutId);
+            checkoutId == null ? null : _links.Values.FirstOrDefault(l => l.Id == checkoutId);
 
         public Order GetOrder(string orderId) => Find(_orders, orderId, "Order");
         public Payment GetPayment(string paymentId) => Find(_payments, paymentId, "Payment");
