@@ -112,7 +112,7 @@ public partial class SquarePaymentManager
                     status = retreivedStatus;
 
                     // Additional attempts to get a status update.
-                    for (int attempt = 0; !string.IsNullOrWhiteSpace(status) && (status == "RETRY") && (attempt <= 10); attempt++)
+                    for (int attempt = 0; !string.IsNullOrWhiteSpace(status) && (status == "PENDING") && (attempt <= 10); attempt++)
                     {
                         if (attempt > 0)
                             await Task.Delay(500);
@@ -168,9 +168,9 @@ public partial class SquarePaymentManager
                     status = retreivedStatus;
                     break;
                 default:
-                    break;
+                    throw new NopException($"Square Order Refund Failed. Payment Status -> {status}");
             }
-            if ((string.IsNullOrWhiteSpace(status)) || (status == "PENDING") || (status == "TERMINATED"))
+            if ((string.IsNullOrWhiteSpace(status)) || (status == "PENDING") || (status == "TERMINATED") || (status == "REJECTED") || (status == "FAILED"))
             {
                 if (_showDebugInfo)
                 {

@@ -138,7 +138,7 @@ namespace Square
         private readonly string _accessToken;
         internal RefundsApi(string accessToken) { _accessToken = accessToken; }
 
-        /// <summary>Refunds (part of) a COMPLETED payment at once.</summary>
+        /// <summary>Refunds (part of) a COMPLETED payment at once; the answer says PENDING, the refund reads back COMPLETED.</summary>
         public Task<RefundPaymentResponse> RefundPaymentAsync(RefundPaymentRequest body) =>
             SquareService.CallAsync(_accessToken, a => new RefundPaymentResponse { Refund = a.RefundPayment(body) });
 

@@ -203,7 +203,7 @@ namespace Square
             _refunds[refund.Id] = refund;
             payment.RefundedMoney = new Money(refunded + money.Amount.Value, currency);
             payment.RefundIds.Add(refund.Id);
-            return refund;
+            return new PaymentRefund(refund.Id, "PENDING", refund.PaymentId, refund.AmountMoney);
         }
 
         public PaymentLink FindLink(string checkoutId) =>
