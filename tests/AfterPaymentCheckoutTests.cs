@@ -40,6 +40,25 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Tests
         }
 
         [Fact]
+        public async Task MultiCurrency_SquareOrderIsInTheCustomersCurrency_ConfirmPageMarksItPaid_RefundIsInThatCurrency()
+        {
+            using var host = new ExampleHost();
+            host.UseCustomerCurrency("JPY", 150m);
+            await host.StartCheckoutAsync(("SupportMultiCurrency", "true"));
+
+            var checkoutUrl = await host.GetCheckoutUrlAsync();
+            var squareOrder = ExampleHost.GetSquareOrder(checkoutUrl, out _);
+            Assert.Equal(new[] { ("Coffee mug", 1875L), ("T-shirt", 3000L), ("Shipping", 750L) }, squareOrder.LineItems.Select(item => (item.Name, item.BasePriceMoney.Amount.Value)));
+            Assert.Equal((7500L, "JPY"), (squareOrder.TotalMoney.Amount.Value, squareOrder.TotalMoney.Currency));
+
+            await host.Client.GetAsync($"/Plugins/SquarePaymentFlow/ConfirmPage?orderId={await host.PayAsync(checkoutUrl)}");
+
+            Assert.Equal(("JPY", PaymentStatus.Paid), (Assert.Single(host.Orders).CustomerCurrencyCode, host.Orders.Single().PaymentStatus));
+            await host.PostAsync("/Admin/Order/Refund/1?amountToRefund=10");
+            Assert.Equal(PaymentStatus.PartiallyRefunded, host.Orders.Single().PaymentStatus);
+        }
+
+        [Fact]
         public async Task SquareOrder_IgnoreOrderItems_OneTotalLine_ValidateAddress_PrefillsShippingAddress()
         {
             using var host = new ExampleHost();

@@ -36,6 +36,19 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Tests
         }
 
         [Fact]
+        public async Task MultiCurrency_SquareOrderOfThePlacedOrderIsInTheCustomersCurrency()
+        {
+            using var host = new ExampleHost();
+            host.UseCustomerCurrency("JPY", 150m);
+            await host.StartCheckoutAsync(("CreateOrderModeId", "0"), ("SupportMultiCurrency", "true"));
+
+            var squareOrder = ExampleHost.GetSquareOrder((await host.PostAsync("/Checkout/Confirm")).Headers.Location.OriginalString, out _);
+
+            Assert.Equal(new[] { ("Coffee mug", 1875L), ("T-shirt", 3000L), ("Shipping", 750L) }, squareOrder.LineItems.Select(item => (item.Name, item.BasePriceMoney.Amount.Value)));
+            Assert.Equal((7500L, "JPY"), (squareOrder.TotalMoney.Amount.Value, squareOrder.TotalMoney.Currency));
+        }
+
+        [Fact]
         public async Task SkipPaymentInfo_TheHostSkipsThePaymentInfoStep()
         {
             using var host = new ExampleHost();

@@ -46,6 +46,13 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Tests
             return await response.Content.ReadAsStringAsync();
         }
 
+        /// <summary>
+        /// Adds a currency at the given rate to the primary one and makes it the seeded admin's
+        /// </summary>
+        public void UseCustomerCurrency(string currencyCode, decimal rate) =>
+            Resolve<MemoryRepository<Nop.Core.Domain.Customers.Customer>>().GetById(1).CurrencyId =
+                Resolve<MemoryRepository<Nop.Core.Domain.Directory.Currency>>().Insert(new() { Name = currencyCode, CurrencyCode = currencyCode, Rate = rate }).Id;
+
         public Task<HttpResponseMessage> InstallAsync() => PostAsync($"/Admin/Install?systemName={PluginLog.SystemName}");
 
         /// <summary>

@@ -78,14 +78,14 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
                 foreach (var item in await _orderService.GetOrderItemsAsync(order.Id))
                 {
                     //get unit price
-                    var unitPrice = Math.Round(item.UnitPriceInclTax, 2);
-                    var unitPriceMoney = new Money((int)(unitPrice * 100), currency.CurrencyCode);
+                    var unitPrice = Math.Round(await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(item.UnitPriceInclTax, currency), 2);
+                    var unitPriceMoney = new Money((int)(unitPrice * GetSmallestUnitFactor(currency.CurrencyCode)), currency.CurrencyCode);
 
                     var appliedDiscounts = new List<OrderLineItemAppliedDiscount>() { };
-                    var discountAmount = Math.Round(item.DiscountAmountInclTax, 2);
+                    var discountAmount = Math.Round(await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(item.DiscountAmountInclTax, currency), 2);
                     Money discountAmountMoney = null;
                     if (discountAmount != decimal.Zero)
-                        discountAmountMoney = new Money((int)(discountAmount * 100), currency.CurrencyCode);
+                        discountAmountMoney = new Money((int)(discountAmount * GetSmallestUnitFactor(currency.CurrencyCode)), currency.CurrencyCode);
 
                     var product = await _productService.GetProductByIdAsync(item.ProductId);
                     if (_showDebugInfo)
@@ -124,30 +124,30 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
                         await foreach (var cav in values)
                         {
                             var attributeValuePrice = (await _taxService.GetCheckoutAttributePriceAsync(ca, cav, true, customer)).price;
-                            subTotal += AddLineItemIfTotalIsGreaterThanZero(orderLineItems, attributeValuePrice, $"{cav.Name} ({ca.Name})", currencyCode, log);
+                            subTotal += AddLineItemIfTotalIsGreaterThanZero(orderLineItems, await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(attributeValuePrice, currency), $"{cav.Name} ({ca.Name})", currencyCode, log);
                         }
                 }
 
                 //shipping cost
-                subTotal += AddLineItemIfTotalIsGreaterThanZero(orderLineItems, order.OrderShippingInclTax, "Shipping", currencyCode, log);
+                subTotal += AddLineItemIfTotalIsGreaterThanZero(orderLineItems, await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(order.OrderShippingInclTax, currency), "Shipping", currencyCode, log);
                 //payment method additional fee
-                subTotal += AddLineItemIfTotalIsGreaterThanZero(orderLineItems, order.PaymentMethodAdditionalFeeInclTax, "Payment Charge", currencyCode, log);
+                subTotal += AddLineItemIfTotalIsGreaterThanZero(orderLineItems, await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(order.PaymentMethodAdditionalFeeInclTax, currency), "Payment Charge", currencyCode, log);
 
                 //subtract order discount
-                subTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(orderLineItemDiscounts, order.OrderDiscount, "Discount", currencyCode, log);
+                subTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(orderLineItemDiscounts, await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(order.OrderDiscount, currency), "Discount", currencyCode, log);
 
                 //subtract redeemed reward points amount
                 if (order.RedeemedRewardPointsEntryId is not null)
                 {
                     var usedReward = await _rewardPointService.GetRewardPointsHistoryEntryByIdAsync(order.RedeemedRewardPointsEntryId.Value);
                     if (usedReward is not null)
-                        subTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(orderLineItemDiscounts, usedReward.UsedAmount, "Redeemed", currencyCode, log);
+                        subTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(orderLineItemDiscounts, await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(usedReward.UsedAmount, currency), "Redeemed", currencyCode, log);
                 }
 
                 //subtract used gift cards
                 var applieGiftCards = await _giftCardService.GetGiftCardUsageHistoryAsync(order);
                 foreach (var giftCard in applieGiftCards)
-                    subTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(orderLineItemDiscounts, giftCard.UsedValue, "Gift Card", currencyCode, log);
+                    subTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(orderLineItemDiscounts, await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(giftCard.UsedValue, currency), "Gift Card", currencyCode, log);
 
                 if (subTotal != total)
                 {

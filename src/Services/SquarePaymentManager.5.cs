@@ -62,7 +62,7 @@ public partial class SquarePaymentManager
 
         //init calculated breakdowns
         var calculatedTotal = 0M;
-        var calcTotal = new Money((int)(100 * orderTotalValue), currencyCode);
+        var calcTotal = new Money((int)(GetSmallestUnitFactor(currencyCode) * orderTotalValue), currencyCode);
 
         if (_showDebugInfo)
             debugLog.AppendLine(string.Format(PluginNopResourceDisplayName.GetField(PluginLog.OrderTotal), calcTotal));
@@ -83,15 +83,15 @@ public partial class SquarePaymentManager
                 var product = await _productService.GetProductByIdAsync(cartItem.ProductId);
                 var (unitPrice, _) = await _taxService.GetProductPriceAsync(product, cartItemUnitPrice, true, customer);
 
-                var itemUnitPrice = Math.Round(unitPrice, 2);
-                var itemPriceMoney = new Money((int)(100 * itemUnitPrice), currencyCode);
+                var itemUnitPrice = Math.Round(await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(unitPrice, currency), 2);
+                var itemPriceMoney = new Money((int)(GetSmallestUnitFactor(currencyCode) * itemUnitPrice), currencyCode);
                 var itemLineItemDiscounts = new List<OrderLineItemAppliedDiscount>();
                 var (_, itemDiscount, _, _) = await EngineContext.Current.Resolve<IShoppingCartService>().GetSubTotalAsync(cartItem, true);
                 (unitPrice, _) = await _taxService.GetProductPriceAsync(product, itemDiscount, true, customer);
-                var discount = Math.Round(unitPrice, 2);
+                var discount = Math.Round(await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(unitPrice, currency), 2);
                 Money itemDiscountMoney = null;
                 if (discount != decimal.Zero)
-                    itemDiscountMoney = new Money((int)(100 * discount), currencyCode);
+                    itemDiscountMoney = new Money((int)(GetSmallestUnitFactor(currencyCode) * discount), currencyCode);
 
                 if (_showDebugInfo)
                     debugLog.AppendLine(string.Format(PluginNopResourceDisplayName.GetField(PluginLog.ItemBreakdown), product.Name, cartItem.Quantity, itemPriceMoney, discount));
@@ -117,7 +117,7 @@ public partial class SquarePaymentManager
                     await foreach (var attributeValue in values)
                     {
                         var (attributePriceBase, _) = await _taxService.GetCheckoutAttributePriceAsync(attribute, attributeValue, true, customer);
-                        calculatedTotal += AddLineItemIfTotalIsGreaterThanZero(lineItems, attributePriceBase, $"{attributeValue.Name} ({attribute.Name})", currencyCode, debugLog);
+                        calculatedTotal += AddLineItemIfTotalIsGreaterThanZero(lineItems, await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(attributePriceBase, currency), $"{attributeValue.Name} ({attribute.Name})", currencyCode, debugLog);
                     }
                 }
             }
@@ -126,19 +126,19 @@ public partial class SquarePaymentManager
             var (shippingTotal, _, _) = await EngineContext.Current.Resolve<IOrderTotalCalculationService>().GetShoppingCartShippingTotalAsync(cart, true);
             if (shippingTotal == null || !shippingTotal.HasValue)
                 throw new NopException(PluginNopResourceDisplayName.GetField(PluginLog.ShippingTotalError));
-            calculatedTotal += AddLineItemIfTotalIsGreaterThanZero(lineItems, shippingTotal.Value, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownShipping), currencyCode, debugLog);
+            calculatedTotal += AddLineItemIfTotalIsGreaterThanZero(lineItems, await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(shippingTotal.Value, currency), PluginNopResourceDisplayName.GetField(PluginLog.BreakdownShipping), currencyCode, debugLog);
 
             //calculate for additional fees
             var orderProcessingPaymentFeeBase = await EngineContext.Current.Resolve<IPaymentService>().GetAdditionalHandlingFeeAsync(cart, PluginLog.SystemName);
             (var paymentMethodAdditionalFeeWithTaxBase, _) = await _taxService.GetPaymentMethodAdditionalFeeAsync(orderProcessingPaymentFeeBase, true, customer);
-            calculatedTotal += AddLineItemIfTotalIsGreaterThanZero(lineItems, paymentMethodAdditionalFeeWithTaxBase, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownPaymentFee), currencyCode, debugLog);
-            calculatedTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(discounts, orderDiscount, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownOrderDiscount), currencyCode, debugLog);
-            calculatedTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(discounts, redeemedRewardPoints, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownRewardPoint), currencyCode, debugLog);
+            calculatedTotal += AddLineItemIfTotalIsGreaterThanZero(lineItems, await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(paymentMethodAdditionalFeeWithTaxBase, currency), PluginNopResourceDisplayName.GetField(PluginLog.BreakdownPaymentFee), currencyCode, debugLog);
+            calculatedTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(discounts, await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(orderDiscount, currency), PluginNopResourceDisplayName.GetField(PluginLog.BreakdownOrderDiscount), currencyCode, debugLog);
+            calculatedTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(discounts, await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(redeemedRewardPoints, currency), PluginNopResourceDisplayName.GetField(PluginLog.BreakdownRewardPoint), currencyCode, debugLog);
             if (appliedGiftCards != null && appliedGiftCards.Any())
             {
                 foreach (var item in appliedGiftCards)
                 {
-                    calculatedTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(discounts, item.AmountCanBeUsed, PluginNopResourceDisplayName.GetField(PluginLog.BreakdownGiftCard), currencyCode, debugLog);
+                    calculatedTotal -= AddAppliedDiscountIfTotalIsGreaterThanZero(discounts, await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(item.AmountCanBeUsed, currency), PluginNopResourceDisplayName.GetField(PluginLog.BreakdownGiftCard), currencyCode, debugLog);
                 }
             }
 

@@ -54,7 +54,7 @@ public partial class SquarePaymentManager
 
         var client = CreateSquareClient(paymentSettings);
 
-        var money = new Money((int)(amountToRefund * 100), orderCurrency.CurrencyCode);
+        var money = new Money((int)(amountToRefund * GetSmallestUnitFactor(orderCurrency.CurrencyCode)), orderCurrency.CurrencyCode);
 
         var refundRequest = new Square.Models.RefundPaymentRequest(idempotencyKey: Guid.NewGuid().ToString(), amountMoney: money, paymentId: refundPaymentRequest.Order.CaptureTransactionId);
         // make the request

@@ -24,6 +24,7 @@ using Square.Exceptions;
 using Square.Models;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -182,6 +183,16 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
         private static string GenerateIdempotencyKey() => Guid.NewGuid().ToString();
 
         /// <summary>
+        /// Gets how many of the currency's smallest units, in which Square counts money, make one unit (100 for USD, 1 for JPY)
+        /// </summary>
+        public static decimal GetSmallestUnitFactor(string currencyCode)
+        {
+            var culture = CultureInfo.GetCultures(CultureTypes.SpecificCultures)
+                .FirstOrDefault(specificCulture => new RegionInfo(specificCulture.Name).ISOCurrencySymbol == currencyCode);
+            return (decimal)Math.Pow(10, culture?.NumberFormat.CurrencyDecimalDigits ?? 2);
+        }
+
+        /// <summary>
         /// Add the given Applied Discount to the Discount List if the amount is greater than zero
         /// </summary>
         private decimal AddAppliedDiscountIfTotalIsGreaterThanZero(IList<OrderLineItemDiscount> appliedDiscountsCollection, decimal amountInNopCurrency, string appliedDiscountName, string currency, StringBuilder footer)
@@ -189,7 +200,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
             decimal result = Math.Round(amountInNopCurrency, 2);
             if (result > 0)
             {
-                Money moneyForDiscount = new Money((int)(result * 100), currency);
+                Money moneyForDiscount = new Money((int)(result * GetSmallestUnitFactor(currency)), currency);
                 if (_showDebugInfo)
                     footer.AppendLine($"\n\tAdding Applied Discount \"{appliedDiscountName}\" / {moneyForDiscount}");
                 appliedDiscountsCollection.Add(new OrderLineItemDiscount(
@@ -211,7 +222,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
             decimal result = Math.Round(amountInNopCurrency, 2);
             if (result > 0)
             {
-                Money moneyForLineItem = new Money((int)(result * 100), currency);
+                Money moneyForLineItem = new Money((int)(result * GetSmallestUnitFactor(currency)), currency);
                 if (_showDebugInfo)
                     footer.AppendLine($"\n\tAdding Adding to Line Items \"{lineItemName}\" / {moneyForLineItem}");
                 lineItemsList.Add(new OrderLineItem(
@@ -477,22 +488,25 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
             var squarePaymentSettings = await _settingService.LoadSettingAsync<SquarePaymentFlowSettings>(refundPaymentRequest.Order.StoreId);
             var squareClient = CreateSquareClient(squarePaymentSettings);
 
-            if (!refundPaymentRequest.IsPartialRefund)
+            if (!refundPaymentRequest.IsPartialRefund && string.IsNullOrEmpty(refundPaymentRequest.Order.CaptureTransactionId))
             {
-                //if this is not a partial refund, do a cancel payment
+                //if this is not a partial refund of a payment not captured yet, do a cancel payment
                 var response = await VoidTransactionAsync(refundPaymentRequest.Order.AuthorizationTransactionId, refundPaymentRequest.Order.StoreId);
                 return new PaymentResponse<bool> { Error = response.Error, ResponseValue = response.ResponseValue };
             }
 
             try
             {
-                var refundAmount = (int)(refundPaymentRequest.AmountToRefund * 100);
+                var currency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
+                if (squarePaymentSettings.SupportMultiCurrency)
+                    currency = await _currencyService.GetCurrencyByCodeAsync(refundPaymentRequest.Order.CustomerCurrencyCode);
+                var refundAmount = (int)(await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(refundPaymentRequest.AmountToRefund, currency) * GetSmallestUnitFactor(currency.CurrencyCode));
                 if (refundAmount > 0)
                 {
                     string refundOrder = $"Nop commerce - Order #{refundPaymentRequest.Order.Id} partial refund";
                     var refundObject = new Square.Models.RefundPaymentRequest.Builder(Guid.NewGuid().ToString(),
-                        new Money(refundAmount, refundPaymentRequest.Order.CustomerCurrencyCode),
-                        refundPaymentRequest.Order.AuthorizationTransactionId)
+                        new Money(refundAmount, currency.CurrencyCode),
+                        refundPaymentRequest.Order.CaptureTransactionId ?? refundPaymentRequest.Order.AuthorizationTransactionId)
                         .Build();
 
                     if (_showDebugInfo)

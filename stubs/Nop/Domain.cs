@@ -64,6 +64,7 @@ namespace Nop.Core.Domain.Customers
         public string Email { get; set; }
         public int? BillingAddressId { get; set; }
         public int? ShippingAddressId { get; set; }
+        public int? CurrencyId { get; set; }
 
         /// <summary>
         /// Gets or sets whether the customer is an administrator (the stand-in's whole permission model)
@@ -161,6 +162,7 @@ namespace Nop.Core.Domain.Orders
         public int? ShippingAddressId { get; set; }
         public string PaymentMethodSystemName { get; set; }
         public string CustomerCurrencyCode { get; set; }
+        public decimal CurrencyRate { get; set; }
         public PaymentStatus PaymentStatus { get; set; }
         public decimal OrderSubtotalInclTax { get; set; }
         public decimal OrderShippingInclTax { get; set; }
