@@ -185,12 +185,15 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
         /// <summary>
         /// Gets how many of the currency's smallest units, in which Square counts money, make one unit (100 for USD, 1 for JPY)
         /// </summary>
-        public static decimal GetSmallestUnitFactor(string currencyCode)
-        {
-            var culture = CultureInfo.GetCultures(CultureTypes.SpecificCultures)
-                .FirstOrDefault(specificCulture => new RegionInfo(specificCulture.Name).ISOCurrencySymbol == currencyCode);
-            return (decimal)Math.Pow(10, culture?.NumberFormat.CurrencyDecimalDigits ?? 2);
-        }
+        public static decimal GetSmallestUnitFactor(string currencyCode) =>
+            (decimal)Math.Pow(10, currencyCode != null && _currencyDecimalDigits.Value.TryGetValue(currencyCode, out var digits) ? digits : 2);
+
+        /// <summary>
+        /// The decimal digits of each currency, by ISO code, read once from the first culture of its region
+        /// </summary>
+        private static readonly Lazy<Dictionary<string, int>> _currencyDecimalDigits = new(() => CultureInfo.GetCultures(CultureTypes.SpecificCultures)
+            .GroupBy(specificCulture => new RegionInfo(specificCulture.Name).ISOCurrencySymbol)
+            .ToDictionary(currency => currency.Key, currency => currency.First().NumberFormat.CurrencyDecimalDigits));
 
         /// <summary>
         /// Add the given Applied Discount to the Discount List if the amount is greater than zero
