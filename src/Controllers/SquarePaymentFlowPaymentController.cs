@@ -318,7 +318,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
                 var orderTotal = _squarePaymentFlowSettings.SupportMultiCurrency ? Math.Round(order.OrderTotal * order.CurrencyRate, 2) : order.OrderTotal;
                 if((orderTotal * SquarePaymentManager.GetSmallestUnitFactor(payment.TotalMoney.Currency)) != payment.TotalMoney.Amount)
                 {
-                    throw new NopException(string.Format(await _localizationService.GetResourceAsync("Plugins.GPCPaymentGateways.SquarePaymentFlow.Error.OrderAndPaymentMatchError"), orderTotal, Math.Round((decimal)payment.TotalMoney.Amount.Value / SquarePaymentManager.GetSmallestUnitFactor(payment.TotalMoney.Currency), 2)) ?? "");
+                    throw new NopException(string.Format(await _localizationService.GetResourceAsync("Plugins.GPCPaymentGateways.SquarePaymentFlow.Error.OrderAndPaymentMatchError"), orderTotal, Math.Round(payment.TotalMoney.Amount.Value / SquarePaymentManager.GetSmallestUnitFactor(payment.TotalMoney.Currency), 2)) ?? "");
                 }
 
                 if (_orderProcessingService.CanMarkOrderAsPaid(order))

@@ -70,9 +70,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
                 }
 
                 var squareClient = CreateSquareClient(squarePaymentFlowSettings);
-                var checkoutApi = squareClient.CheckoutApi;
-
-                CreatePaymentLinkResponse createPaymentLinkResponse = await checkoutApi.CreatePaymentLinkAsync(createPaymentLinkRequest);
+                CreatePaymentLinkResponse createPaymentLinkResponse = await squareClient.CheckoutApi.CreatePaymentLinkAsync(createPaymentLinkRequest);
 
                 if (createPaymentLinkResponse.Errors is not null && createPaymentLinkResponse.Errors.Any())
                 {
@@ -130,8 +128,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
             }
             catch (Exception ex)
             {
-                string errMassage = await LogExceptionAsync(ex);
-                return ("", errMassage);
+                return ("", await LogExceptionAsync(ex));
             }
         }
     }

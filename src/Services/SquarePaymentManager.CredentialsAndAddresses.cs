@@ -105,7 +105,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
             var city = nopAddress.City;
             var state = (await GetStateProvinceByIdAsync(nopAddress.StateProvinceId))?.Abbreviation;
 
-            var address = new Address(
+            return new Address(
                 addressLine1: address1,
                 addressLine2: address2,
                 addressLine3: null,
@@ -121,8 +121,6 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
                 firstName: firstName,
                 lastName: lastName
             );
-
-            return address;
         }
 
         /// <summary>
@@ -137,9 +135,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
                 return null;
             }
 
-            var country = await _countryService.GetCountryByIdAsync(countryId.Value);
-
-            return country;
+            return await _countryService.GetCountryByIdAsync(countryId.Value);
         }
 
         /// <summary>
@@ -154,9 +150,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
                 return null;
             }
 
-            var stateProvince = await _stateProvinceService.GetStateProvinceByIdAsync(stateProvinceId.Value);
-
-            return stateProvince;
+            return await _stateProvinceService.GetStateProvinceByIdAsync(stateProvinceId.Value);
         }
 
         /// <summary>
@@ -171,9 +165,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
                 return null;
             }
 
-            var address = await _addressService.GetAddressByIdAsync(addressId.Value);
-
-            return address;
+            return await _addressService.GetAddressByIdAsync(addressId.Value);
         }
     }
 }

@@ -32,8 +32,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
             var squareClient = CreateSquareClient(squarePaymentSettings);
             try
             {
-                var customerApi = squareClient.CustomersApi;
-                var response = await customerApi.RetrieveCustomerAsync(customerId);
+                var response = await squareClient.CustomersApi.RetrieveCustomerAsync(customerId);
                 if (response == null)
                 {
                     throw new NopException("response is null");

@@ -108,11 +108,6 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
 
                     //calculation 
                     subTotal += Math.Round(item.Quantity * unitPrice, 2) - discountAmount;
-
-                    unitPriceMoney = null;
-                    appliedDiscounts = null;
-                    discountAmountMoney = null;
-                    product = null;
                 }
 
                 //calculation 

@@ -140,7 +140,6 @@ public partial class SquarePaymentManager
                         if ((retreivedStatus == "COMPLETED") || (retreivedStatus == "APPROVED"))
                             break;
                     }
-                    refundPaymentResponse = null;
                     break;
                 case "APPROVED":
                     if (_showDebugInfo)
@@ -199,9 +198,7 @@ public partial class SquarePaymentManager
                 debugLog.AppendLine($"ERROR: Error Message -> {ex.Message}");
                 await LogMessageAsync(debugLog.ToString());
             }
-            var response = new PaymentResponse<bool>();
-            response.Error = await GetErrorMessage(ex);
-            return response;
+            return new PaymentResponse<bool> { Error = await GetErrorMessage(ex) };
         }
     }
 

@@ -135,9 +135,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
         /// <returns>Returns the Nop commerce country by ID</returns>
         private async Task<Country> GetNopCommerceCountryAsync(int? countryId)
         {
-            var nopCommerceCountry = await _countryService.GetCountryByIdAsync(countryId ?? 1);
-
-            return nopCommerceCountry;
+            return await _countryService.GetCountryByIdAsync(countryId ?? 1);
         }
 
         /// <summary>
@@ -146,9 +144,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
         /// <returns>Returns the Nop commerce state by ID</returns>
         private async Task<StateProvince> GetNopCommerceStateProvinceAsync(int? stateProvinceId)
         {
-            var nopCommerceState = await _stateProvinceService.GetStateProvinceByIdAsync(stateProvinceId ?? 1);
-
-            return nopCommerceState;
+            return await _stateProvinceService.GetStateProvinceByIdAsync(stateProvinceId ?? 1);
         }
 
         /// <summary>
@@ -157,9 +153,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
         /// <returns>Returns the Nop commerce address by ID</returns>
         private async Task<Nop.Core.Domain.Common.Address> GetNopCommerceAddressAsync(int? addressId)
         {
-            var nopCommerceAddress = await _addressService.GetAddressByIdAsync(addressId ?? 1);
-
-            return nopCommerceAddress;
+            return await _addressService.GetAddressByIdAsync(addressId ?? 1);
         }
 
         /// <summary>
@@ -245,16 +239,13 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
         /// </summary>
         public SquareClient CreateSquareClient(SquarePaymentFlowSettings squarePaymentSettings)
         {
-            var squareClientBuilder = new SquareClient.Builder()
+            return new SquareClient.Builder()
                 .Environment(squarePaymentSettings.UseSandbox
                     ? Square.Environment.Sandbox
                     : Square.Environment.Production)
                 .AccessToken(squarePaymentSettings.PersonalAccessToken)
-                .AddAdditionalHeader("user-agent", SquarePaymentDefaults.UserAgent);
-            
-            var squareClient = squareClientBuilder.Build();
-
-            return squareClient;
+                .AddAdditionalHeader("user-agent", SquarePaymentDefaults.UserAgent)
+                .Build();
         }
 
         #endregion
@@ -278,8 +269,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
             }
             catch (Exception exception)
             {
-                var error = await GetErrorMessage(exception);
-                return (null, error);
+                return (null, await GetErrorMessage(exception));
             }
         }
 
@@ -529,8 +519,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
             }
             catch (Exception exception)
             {
-                var errorMessage = await GetErrorMessage(exception);
-                return new PaymentResponse<bool> { Error = errorMessage };
+                return new PaymentResponse<bool> { Error = await GetErrorMessage(exception) };
             }
 
             return new PaymentResponse<bool> { ResponseValue = true };
