@@ -13,7 +13,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow
         /// <summary>
         /// Gets the prefix of the plugin's locale resources
         /// </summary>
-        public const string WidgetZoneResource = "Plugins.Payments.SquarePaymentFlow.";
+        public const string LocaleResourcePrefix = "Plugins.Payments.SquarePaymentFlow.";
 
         /// <summary>
         /// Gets the resource key of the warning when the trial has expired

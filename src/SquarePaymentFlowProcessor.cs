@@ -347,7 +347,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow
         public override async Task UninstallAsync()
         {
             //uninstall plugins locales
-            await InstallLocaleResources.UnInstallAsync(Defaults.WidgetZoneResource);
+            await InstallLocaleResources.UnInstallAsync(Defaults.LocaleResourcePrefix);
 
             //uninstall plugin settings
             await _settingService.DeleteSettingAsync<SquarePaymentFlowSettings>();

@@ -16,7 +16,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Components
     /// <summary>
     /// View component for the payment step in checkout
     /// </summary>
-    [ViewComponent(Name = "SquarePaymentFlowPayment")]
+    [ViewComponent(Name = SquarePaymentFlowDefaults.PAYMENT_INFO_VIEW_COMPONENT_NAME)]
     public class SquarePaymentFlowPaymentViewComponent : NopViewComponent
     {
         private readonly ILocalizationService _localizationService;

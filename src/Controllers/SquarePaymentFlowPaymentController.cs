@@ -247,9 +247,9 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
                     throw new NopException(string.Format(await _localizationService.GetResourceAsync("Plugins.GPCPaymentGateways.SquarePaymentFlow.Error.OrderCreation"), model.OrderId) + " " + orderResult?.Error);
                 }
 
-                var order2 = orderResult.ResponseValue;
+                var squareOrder = orderResult.ResponseValue;
 
-                var firstTender = order2.Tenders.FirstOrDefault();
+                var firstTender = squareOrder.Tenders.FirstOrDefault();
                 var tenderId = firstTender?.Id;
                 var paymentResult = await _squarePaymentManager.GetPaymentAsync(tenderId, _squarePaymentFlowSettings);
                 if (paymentResult?.ResponseValue == null)
@@ -264,9 +264,9 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
                     await LogPayMessage("Square Payment Flow: Receiving Payment with Reference ID: " + orderResult.ResponseValue.ReferenceId);
                 }
 
-                if(!Guid.TryParse(order2.ReferenceId, out Guid orderGuid))
+                if(!Guid.TryParse(squareOrder.ReferenceId, out Guid orderGuid))
                 {
-                    throw new NopException(string.Format(await _localizationService.GetResourceAsync("Plugins.GPCPaymentGateways.SquarePaymentFlow.Error.OrderGuid"), order2.ReferenceId) ?? "");
+                    throw new NopException(string.Format(await _localizationService.GetResourceAsync("Plugins.GPCPaymentGateways.SquarePaymentFlow.Error.OrderGuid"), squareOrder.ReferenceId) ?? "");
                 }
                 
                 order = null;
@@ -276,13 +276,13 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
                 }
                 else if((order = await _orderService.GetOrderByGuidAsync(orderGuid)) == null)
                 {
-                    Address billingMap = null;
+                    Address billingAddress = null;
                     if(customer.BillingAddressId != null && customer.BillingAddressId != 0)
                     {
-                        billingMap = await _addressService.GetAddressByIdAsync(customer.BillingAddressId.Value);
+                        billingAddress = await _addressService.GetAddressByIdAsync(customer.BillingAddressId.Value);
                     }
                     
-                    if(billingMap != null && CommonHelper.IsValidEmail(billingMap.Email) == false)
+                    if(billingAddress != null && CommonHelper.IsValidEmail(billingAddress.Email) == false)
                     {
                         var customerResult = await _squarePaymentManager.GetCustomerInfoAsync(payment.CustomerId, _squarePaymentFlowSettings);
                         if (customerResult?.ResponseValue == null)
@@ -292,14 +292,14 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
 
                         var cardCustomer = customerResult.ResponseValue;
                         
-                        billingMap.Email = cardCustomer.EmailAddress;
+                        billingAddress.Email = cardCustomer.EmailAddress;
 
-                        await _addressService.UpdateAddressAsync(billingMap);
+                        await _addressService.UpdateAddressAsync(billingAddress);
                     }
 
-                    var processPaymentRequest = await CreateOrderAsync(orderGuid);
-                    order = processPaymentRequest.order;
-                    warnings = processPaymentRequest.warnings;
+                    var createOrderResult = await CreateOrderAsync(orderGuid);
+                    order = createOrderResult.order;
+                    warnings = createOrderResult.warnings;
                     if(warnings.Any())
                     {
                         return (warnings, customerOrderId);

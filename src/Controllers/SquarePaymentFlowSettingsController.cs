@@ -227,13 +227,13 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Controllers
                 {
                     model.Locations = locations.Select(location =>
                     {
-                        var disPlayname = location.BusinessName;
+                        var displayName = location.BusinessName;
                         if (!location.Name.Equals(location.BusinessName))
-                            disPlayname += $" ({location.Name})";
+                            displayName += $" ({location.Name})";
 
                         return new SelectListItem
                         {
-                            Text = disPlayname,
+                            Text = displayName,
                             Value = location.Id
                         };
                     })

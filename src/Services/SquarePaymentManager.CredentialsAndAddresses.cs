@@ -52,7 +52,7 @@ namespace MelveVo.Plugin.Payments.SquarePaymentFlow.Services
                     throw new NopException($"Payment Error: {errorMessage}");
                 }
 
-                var activeLocations = listLocationsResponse.Locations?.Where(location => { return location?.Status?.ToUpper() is "ACTIVE" && location.Capabilities?.Contains("CREDIT_CARD_PROCESSING") is true; }).ToList();
+                var activeLocations = listLocationsResponse.Locations?.Where(location => { return location?.Status?.ToUpper() is SquarePaymentDefaults.ActiveLocationStatus && location.Capabilities?.Contains("CREDIT_CARD_PROCESSING") is true; }).ToList();
                 if (activeLocations is null || !activeLocations.Any())
                 {
                     throw new NopException($"You do not have any active locations that are able to process credit cards.");
